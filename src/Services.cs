@@ -1,0 +1,140 @@
+using System;
+using System.Net.Http;
+
+
+using System.Threading.Tasks;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Collections.Generic;
+
+namespace Ixtefen
+{
+    class Services
+    {
+
+
+        public static async Task<string> Get(string query)
+        {
+            try
+            {
+                var nvc = new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("type", "get"),
+                    new KeyValuePair<string, string>("query", query)
+                };
+
+                using (var client = new HttpClient())
+                {
+                    client.DefaultRequestHeaders.ConnectionClose = true;
+                    HttpContent content = new FormUrlEncodedContent(nvc);
+                    var req = await client.PostAsync(Urlpost, content);
+                    var responseString = await req.Content.ReadAsStringAsync();
+
+                    return responseString;
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public static async Task GetAndSave(string settingName, string query)
+        {
+            try
+            {
+                var nvc = new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("type", "get"),
+                    new KeyValuePair<string, string>("query", query)
+                };
+
+                using (var client = new HttpClient())
+                {
+                    HttpContent content = new FormUrlEncodedContent(nvc);
+                    var req = await client.PostAsync(Urlpost, content);
+                    var responseString = await req.Content.ReadAsStringAsync();
+                    Settings.SetSetting(settingName, responseString.ToString());
+                }
+            }
+            catch (Exception)
+            { }
+        }
+        public static async Task GetAndSave(Dictionary<string, string> queryDictionary) //sets setting using key-value array
+        {
+            try
+            {
+                var queries = "";
+                var Keyslist = new List<string>();
+                foreach (var q in queryDictionary)
+                {
+                    Keyslist.Add(q.Key);
+                    if (queries != "")
+                    {
+                        queries += ", ";
+                    }
+                    queries = queries + "{\"t\" : \"" + q.Key + "\",\"q\" : \"" + q.Value + "\"}";
+                }
+                var query = "[" + queries + "]";
+                
+                var nvc = new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("type", "getDictionary"),
+                    new KeyValuePair<string, string>("query", query)
+                };
+
+                using (var client = new HttpClient())
+                {
+                    HttpContent content = new FormUrlEncodedContent(nvc);
+                    var req = await client.PostAsync(Urlpost, content);
+                    var responseString = await req.Content.ReadAsStringAsync();
+                    var json = responseString.Replace("][","Ḫ").Replace("]","").Replace("[","").Split('Ḫ');
+
+                    for (int i = 0; i < json.Length; i++)
+                    {
+                        if (json[i] != "error")
+                        {
+                            Settings.SetSetting(Keyslist[i], "[" + json[i] + "]");
+                        }
+                    }
+                }
+            }
+
+            catch (Exception)
+            { }
+        }
+
+        public static async Task<bool> Insert(string query, string notifTo = "", string notifText = "")
+        {
+            try
+            {
+                var nvc = new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("type", "put"),
+                    new KeyValuePair<string, string>("query", query)
+                };
+
+                using (var client = new HttpClient())
+                {
+                    HttpContent content = new FormUrlEncodedContent(nvc);
+                    var req = await client.PostAsync(Urlpost, content);
+                    var responseString = await req.Content.ReadAsStringAsync();
+                    var success = (responseString == "done");
+                    return success;
+                }
+            }
+            catch
+            {
+                return false;
+            } 
+        }
+
+        public const string Url = "https://school-server.example/ixtefen/server.php";
+        public const string Urlpost = "https://school-server.example/ixtefen/serverpost.php";
+        public const string UrlImages = "https://school-server.example/ixtefen/tmp_images/";
+        public const string UrlImageUpload = "https://school-server.example/ixtefen/tmpimageupload.php";
+
+        public const string UrlGrFiles = "https://school-server.example/ixtefen/gr_files/";
+    }
+}
