@@ -78,7 +78,7 @@ namespace Ixtefen
                 var imgSplit = t["imgs"].ToString().Split('#');
                 foreach (var im in imgSplit)
                 {
-                    msg.AddImageFromFile("https://school-app.example/ixtefen/tmp_images/" + im);
+                    msg.AddImageFromFile(Services.UrlImages + im);
                 }
 
                 AlertsListListView.Children.Add(msg);
@@ -189,7 +189,7 @@ namespace Ixtefen
             var imgSplit = imguploadresult.Split('#');
             foreach (var im in imgSplit)
             {
-                msg.AddImageFromFile("https://school-app.example/ixtefen/tmp_images/" + im);
+                msg.AddImageFromFile(Services.UrlImages + im);
             }
 
             AlertsListListView.Children.Insert(0, msg);
@@ -227,7 +227,7 @@ namespace Ixtefen
                     var WebClient = new WebClient();
                     WebClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                     var result = await WebClient.UploadFileTaskAsync(
-                        "https://school-app.example/ixtefen/tmpimageupload.php",
+                        Services.UrlImageUpload,
                         "POST", file.Path);
                     var response = Encoding.UTF8.GetString(result, 0, result.Length);
 

@@ -1,6 +1,3 @@
-using Model;
-using Model.Activities;
-using Model.Logins;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

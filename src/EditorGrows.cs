@@ -1,8 +1,4 @@
-using Android.Content;
-using Android.Graphics;
 using Xamarin.Forms;
-using XFExtensions.Controls;
-using LinearLayout = Android.Widget.LinearLayout;
 using ToolbarItem = Xamarin.Forms.ToolbarItem;
 
 namespace Ixtefen

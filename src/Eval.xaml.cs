@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Android.App;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;

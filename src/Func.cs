@@ -1,11 +1,4 @@
 using System;
-using Android.Content;
-using Android.Graphics;
-using Android.OS;
-using Android.Runtime;
-using Android.Views;
-using Android.Widget;
-using Java.Lang;
 using Xamarin.Forms;
 namespace Ixtefen
 {

@@ -55,7 +55,7 @@ namespace Ixtefen {
             {
                 using (var wc = new System.Net.WebClient())
                 {
-                    var QText = await wc.DownloadStringTaskAsync("https://registry.example/ixtefen/gr_files/" + activation + ".txt");
+                    var QText = await wc.DownloadStringTaskAsync(Services.UrlGrFiles + activation + ".txt");
                     // Saved before parsing, so text that later fails in TextToList still stays
                     // stored and is parsed again on the next start.
                     Settings.SetSetting("AllQText", QText);

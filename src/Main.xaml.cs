@@ -345,7 +345,7 @@ namespace Ixtefen
 
         private async void pHomeWork_OnTapped(object sender, EventArgs e)
         {
-            await Navigation.PushAsync(new pHomeWork() { Title = "الواجبات" });
+            await Navigation.PushAsync(new HomeWork("", "", "") { Title = "الواجبات" });
         }
 
         private async void About_OnTapped(object sender, EventArgs e)

@@ -130,11 +130,14 @@ namespace Ixtefen
             } 
         }
 
-        public const string Url = "https://school-server.example/ixtefen/server.php";
-        public const string Urlpost = "https://school-server.example/ixtefen/serverpost.php";
-        public const string UrlImages = "https://school-server.example/ixtefen/tmp_images/";
-        public const string UrlImageUpload = "https://school-server.example/ixtefen/tmpimageupload.php";
+        // The school server's base address is the setting SCHOOL_SERVER.
+        static string Server => Environment.GetEnvironmentVariable("SCHOOL_SERVER") ?? "https://school-server.example/ixtefen/";
 
-        public const string UrlGrFiles = "https://school-server.example/ixtefen/gr_files/";
+        public static string Url => Server + "server.php";
+        public static string Urlpost => Server + "serverpost.php";
+        public static string UrlImages => Server + "tmp_images/";
+        public static string UrlImageUpload => Server + "tmpimageupload.php";
+
+        public static string UrlGrFiles => Server + "gr_files/";
     }
 }

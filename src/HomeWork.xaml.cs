@@ -5,9 +5,9 @@ using Xamarin.Forms;
 
 namespace Ixtefen
 {
-    public partial class pHomeWork : ContentPage
+    public partial class HomeWork : ContentPage
     {
-        public pHomeWork()
+        public HomeWork(string cid, string subjid, string sid)
         {
             InitializeComponent();
             GetHwData();

@@ -1,0 +1,162 @@
+// Stand-in for the Xamarin.Forms Android platform (what the Android head does for the app), with
+// no drawing: platform services, the system resources, enabling every page and view that joins the
+// application's tree, finishing scroll requests, and showing alerts and action sheets by recording
+// them and answering with what a run or test queued before.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace DeviceStubs
+{
+    public class Dialog
+    {
+        public string Title { get; set; }
+        public string Message { get; set; }
+        public List<string> Buttons { get; set; }
+    }
+
+    public static class Platform
+    {
+        /// <summary>Every alert and action sheet shown, in order.</summary>
+        public static List<Dialog> Shown { get; } = new List<Dialog>();
+
+        /// <summary>Answers for the next dialogs: a bool for an alert, a button's text for an action sheet.</summary>
+        public static Queue<object> Answers { get; } = new Queue<object>();
+
+        static bool initialized;
+
+        public static void Init()
+        {
+            Device.PlatformServices = new PlatformServices();
+            Device.SetIdiom(TargetIdiom.Phone);
+            if (initialized) return;
+            initialized = true;
+            DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
+            MessagingCenter.Subscribe<Page, AlertArguments>(typeof(Platform), Page.AlertSignalName, (page, args) =>
+            {
+                var buttons = new List<string> { args.Accept, args.Cancel };
+                buttons.RemoveAll(b => b == null);
+                var answer = Next(new Dialog { Title = args.Title, Message = args.Message, Buttons = buttons });
+                args.SetResult(answer is bool b && b);
+            });
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Platform), Page.ActionSheetSignalName, (page, args) =>
+            {
+                var buttons = new List<string>(args.Buttons ?? new string[0]);
+                if (args.Destruction != null) buttons.Insert(0, args.Destruction);
+                if (args.Cancel != null) buttons.Add(args.Cancel);
+                var answer = Next(new Dialog { Title = args.Title, Buttons = buttons });
+                args.SetResult(answer as string);
+            });
+        }
+
+        static object Next(Dialog dialog)
+        {
+            lock (Shown)
+            {
+                Shown.Add(dialog);
+                return Answers.Count > 0 ? Answers.Dequeue() : null;
+            }
+        }
+
+        /// <summary>Called as each Application is created: from then on everything that joins its tree is handled.</summary>
+        internal static void Attach(Application app)
+        {
+            app.DescendantAdded += (sender, e) => Enable(e.Element);
+        }
+
+        static void Enable(Element element)
+        {
+            if (element is VisualElement visual && !visual.IsPlatformEnabled)
+            {
+                visual.IsPlatformEnabled = true;
+                if (visual is ScrollView scroll)
+                {
+                    ((IScrollViewController)scroll).ScrollToRequested += (s, e) => ((IScrollViewController)scroll).SendScrollFinished();
+                }
+            }
+        }
+    }
+
+    class SystemResourcesProvider : ISystemResourcesProvider
+    {
+        public IResourceDictionary GetSystemResources()
+        {
+            // Application's constructor asks for these right after it becomes Application.Current.
+            if (Application.Current != null) Platform.Attach(Application.Current);
+            return new ResourceDictionary();
+        }
+    }
+
+    class PlatformServices : IPlatformServices
+    {
+        public bool IsInvokeRequired => false;
+
+        public OSAppTheme RequestedTheme => OSAppTheme.Light;
+
+        public string RuntimePlatform => Device.Android;
+
+        public void BeginInvokeOnMainThread(Action action) => action();
+
+        public Ticker CreateTicker() => new StandTicker();
+
+        public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
+
+        public string GetHash(string input) => GetMD5Hash(input);
+
+        public string GetMD5Hash(string input)
+        {
+            using (var md5 = MD5.Create())
+                return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(input))).Replace("-", "").ToLowerInvariant();
+        }
+
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
+        {
+            switch (size)
+            {
+                case NamedSize.Micro: return 10;
+                case NamedSize.Small: return 12;
+                case NamedSize.Large: return 22;
+                default: return 16;
+            }
+        }
+
+        public Color GetNamedColor(string name) => Color.Default;
+
+        public async Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
+        {
+            using (var client = new HttpClient())
+                return new MemoryStream(await client.GetByteArrayAsync(uri, cancellationToken));
+        }
+
+        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+
+        public void OpenUriAction(Uri uri) { }
+
+        public void StartTimer(TimeSpan interval, Func<bool> callback)
+        {
+            Timer timer = null;
+            timer = new Timer(_ => { if (!callback()) timer.Dispose(); }, null, interval, interval);
+        }
+
+        public void QuitApplication() { }
+
+        public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(0, 0));
+    }
+
+    class StandTicker : Ticker
+    {
+        Timer timer;
+
+        protected override void EnableTimer() => timer = new Timer(_ => SendSignals(), null, 16, 16);
+
+        protected override void DisableTimer() => timer?.Dispose();
+    }
+}
