@@ -1,5 +1,5 @@
 // The host's part, as the Android activity does it: start the platform stand-in, hand the app the
-// title of the notification the user tapped (the first argument), create App; then, once loading
+// title of the notification the user tapped (the first argument), create and load App; then, once loading
 // has settled, print the page the user sees.
 using System;
 using System.Collections.Generic;
@@ -15,6 +15,7 @@ public static class Program
         DeviceStubs.Platform.Init();
         App.ExtrasTitle = args.Length > 0 ? args[0] : null;
         var app = new App();
+        DeviceStubs.Platform.LoadApplication(app);
         Console.WriteLine(Screen.Settle(app));
     }
 }

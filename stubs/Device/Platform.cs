@@ -1,10 +1,11 @@
 // Stand-in for the Xamarin.Forms Android platform (what the Android head does for the app), with
 // no drawing: platform services, the system resources, enabling every page and view that joins the
-// application's tree, finishing scroll requests, and showing alerts and action sheets by recording
+// application's tree (LoadApplication), finishing scroll requests, and showing alerts and action sheets by recording
 // them and answering with what a run or test queued before.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -66,10 +67,15 @@ namespace DeviceStubs
             }
         }
 
-        /// <summary>Called as each Application is created: from then on everything that joins its tree is handled.</summary>
-        internal static void Attach(Application app)
+        /// <summary>
+        /// What the activity's LoadApplication does: the application's tree, and everything that
+        /// joins it later, is enabled, so the pages' dialogs and scroll requests are answered.
+        /// </summary>
+        public static void LoadApplication(Application app)
         {
             app.DescendantAdded += (sender, e) => Enable(e.Element);
+            foreach (var element in ((IElementController)app).LogicalChildren.SelectMany(c => new[] { c }.Concat(c.Descendants())).ToList())
+                Enable(element);
         }
 
         static void Enable(Element element)
@@ -87,12 +93,7 @@ namespace DeviceStubs
 
     class SystemResourcesProvider : ISystemResourcesProvider
     {
-        public IResourceDictionary GetSystemResources()
-        {
-            // Application's constructor asks for these right after it becomes Application.Current.
-            if (Application.Current != null) Platform.Attach(Application.Current);
-            return new ResourceDictionary();
-        }
+        public IResourceDictionary GetSystemResources() => new ResourceDictionary();
     }
 
     class PlatformServices : IPlatformServices
