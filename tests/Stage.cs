@@ -101,7 +101,8 @@ namespace Tests
             {
                 try { if (done()) return; }
                 catch (Exception) when (DateTime.Now < end) { }
-                if (DateTime.Now > end) throw new TimeoutException("waited for " + what + "\n" + Screen.Describe(Application.Current));
+                if (DateTime.Now > end) throw new TimeoutException("waited for " + what + "\n" + Screen.Describe(Application.Current) + "\ndialogs: " +
+                    string.Join(" / ", Platform.Shown.Select(d => d.Title + ": " + d.Message + " [" + string.Join(", ", d.Buttons) + "]")));
                 Thread.Sleep(50);
             }
         }

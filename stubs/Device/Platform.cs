@@ -74,7 +74,17 @@ namespace DeviceStubs
         public static void LoadApplication(Application app)
         {
             app.DescendantAdded += (sender, e) => Enable(e.Element);
-            foreach (var element in ((IElementController)app).LogicalChildren.SelectMany(c => new[] { c }.Concat(c.Descendants())).ToList())
+            // A new main page joins the tree without DescendantAdded.
+            app.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage)) EnableTree(app.MainPage);
+            };
+            EnableTree(app.MainPage);
+        }
+
+        static void EnableTree(Element root)
+        {
+            foreach (var element in new[] { root }.Concat(root.Descendants()).ToList())
                 Enable(element);
         }
 
