@@ -70,7 +70,7 @@ namespace Ixtefen
             {
                 mes = SendEditorGrows.Text.Trim(), mdate = "الآن", type = "R"
             });
-            if (!string.IsNullOrEmpty(chatText))
+            if (!string.IsNullOrEmpty(chatText) && chatText != "[]")
                 chatText = "[{'id':'1','sid':'" + ssid + "','pfrom':'" + mee + "','pto':'" + hee + "','mes':'" +
                            JsonEscape(SendEditorGrows.Text.Trim()) + "','datetime':'" +
                            DateTime.Now.AddHours(-10).ToString("yyyy-MM-dd HH:mm:ss") + "'}," +
