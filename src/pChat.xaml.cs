@@ -90,7 +90,7 @@ namespace Ixtefen
 
             ChatListView.Children.Add(new ChatBubble { mes = SendEditorGrows.Text.Trim(), mdate = DateTime.Now.ToString("dd/MM/yyyy HH:mm"), type = "R"});
 
-            if (chatText != "")
+            if (chatText != "" && chatText != "[]")
             {
                 chatText = chatText.Replace("}]", "}") + ",{'id':'1','sid':'" + ssid + "','pfrom':'" + mee +
                             "','pto':'" + hee + "','mes':'" + JsonEscape(SendEditorGrows.Text.Trim()) + "','datetime':'" + DateTime.Now.AddHours(-10).ToString("yyyy-MM-dd HH:mm:ss") + "'}]";
