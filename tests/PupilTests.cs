@@ -69,5 +69,25 @@ namespace Tests
             Assert.StartsWith("الغيابات\t \t2\t", counts);
             Assert.Contains("الإجازات\t \t1\t", counts);
         }
+    
+        [Fact]
+        public void ConversationWithTheSchoolStartingEmpty()
+        {
+            Fresh();
+            School();
+            var app = LoggedIn(2, "s1", "ppass");
+            TapMenu(app, "المراسلة");
+            var chat = Assert.IsType<pChat>(Shown(app));
+            Assert.Empty(Screen.Visible<ChatBubble>(chat));
+            Named<EditorGrows>(chat, "SendEditorGrows").Text = "سؤال عن الواجب";
+            Click(Named<Button>(chat, "Send"));
+            Until(() => Named<EditorGrows>(chat, "SendEditorGrows").Text == "", "sent");
+            Assert.Single(Rows("SELECT * FROM chat WHERE sid = 's1' AND pfrom = '1' AND pto = 'A' AND mes = 'سؤال عن الواجب'"));
+            Assert.Equal(new[] { "سؤال عن الواجب" }, Screen.Visible<ChatBubble>(chat).Select(b => b.mes));
+
+            TapMenu(app, "المراسلة");
+            Until(() => Shown(app) is pChat again && again != chat, "the page again");
+            Assert.Equal(new[] { "سؤال عن الواجب" }, Screen.Visible<ChatBubble>(Shown(app)).Select(b => b.mes));
+        }
     }
 }
