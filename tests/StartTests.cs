@@ -24,7 +24,7 @@ namespace Tests
         }
 
         [Fact]
-        public void NotificationOfGradesOpensTheStoredGradesWithNoServer()
+        public void TappedNotificationOpensItsPageFromAStoredLoginWithNoServer()
         {
             Fresh(Unreachable);
             Stored("LoginType", "2",
@@ -33,15 +33,21 @@ namespace Tests
                 "psubj", "[{\"id2\":\"sb1\",\"namee\":\"الرياضيات\"}]",
                 "pterms", "[{\"id2\":\"tm1\",\"namee\":\"الفصل الأول\",\"symp\":\"T1\",\"deg\":\"100\"},{\"id2\":\"tm2\",\"namee\":\"الفصل الثاني\",\"symp\":\"T2\",\"deg\":\"100\"}]",
                 "active", "[{\"active\":\"Yes\"}]");
+
             App.ExtrasTitle = "درجات - الرياضيات";
-
             var app = Start();
-
             Until(() => Shown(app) is Deg, "the grades");
-            var deg = (Deg)Shown(app);
-            var boxes = Named<Grid>(deg, "DeGrid").Children.OfType<DegBox>().ToList();
+            var boxes = Named<Grid>(Shown(app), "DeGrid").Children.OfType<DegBox>().ToList();
             Assert.Equal(new[] { "85", "30" }, boxes.Select(b => b.D));
             Assert.Contains("كريم", Menu(app));
+
+            foreach (var (title, page) in new[] { ("تنبيه عام", typeof(Alerts)), ("تقييم - الرياضيات", typeof(pEval)), ("رسالة", typeof(pChat)),
+                         ("واجب", typeof(HomeWork)), ("الطالب غائب لهذا اليوم", typeof(pAbsence)), ("الطالب مجاز لهذا اليوم", typeof(pAbsence)) })
+            {
+                App.ExtrasTitle = title;
+                app = Start();
+                Until(() => Shown(app)?.GetType() == page && ((MDP)app.MainPage).Master != null, title);
+            }
         }
     }
 }
