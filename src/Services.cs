@@ -130,6 +130,21 @@ namespace Ixtefen
             } 
         }
 
+        /// <summary>
+        /// Puts each ? of a statement as its value, quoted and escaped the way the pages escape
+        /// (\ and ').
+        /// </summary>
+        public static string Bind(string query, params object[] values)
+        {
+            var parts = query.Split('?');
+            var bound = parts[0];
+            for (int i = 1; i < parts.Length; i++)
+            {
+                bound += "'" + (values[i - 1]?.ToString() ?? "").Replace("\\", "\\\\").Replace("'", "''") + "'" + parts[i];
+            }
+            return bound;
+        }
+
         // The school server's base address is the setting SCHOOL_SERVER.
         static string Server => Environment.GetEnvironmentVariable("SCHOOL_SERVER") ?? "https://school-server.example/ixtefen/";
 
