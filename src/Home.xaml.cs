@@ -63,7 +63,7 @@ namespace Ixtefen
             var fcode = Settings.GetJsonSubSetting("fpage", "fpage");
 
             _url =
-                   $"https://graph.facebook.com/v2.10/" + fcode +
+                   (Environment.GetEnvironmentVariable("GRAPH_SERVER") ?? $"https://graph.facebook.com/v2.10/") + fcode +
                    $"/feed?fields=full_picture%2Cmessage&limit=10&access_token=YOUR_APP_ID|YOUR_APP_SECRET";
 
 

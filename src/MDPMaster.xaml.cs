@@ -343,6 +343,10 @@ namespace Ixtefen
             // Empty class, subject and school ids open homework in its pupil form.
             LoadPage(new HomeWork("", "", "") { Title = "الواجبات" });
         }
+        private async void Home_OnTapped(object sender, EventArgs e)
+        {
+            LoadPage(new Home() { Title = "التبليغات" });
+        }
         private async void About_OnTapped(object sender, EventArgs e)
         {
             LoadPage(new about() { Title = "حول المدرسة" });
