@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Ixtefen;
 using Xamarin.Forms;
 
@@ -23,13 +22,13 @@ public static class Program
 /// <summary>What the user sees: the page's type and title (for the MDP, its detail's too) and its visible texts.</summary>
 public static class Screen
 {
-    /// <summary>Waits until the screen stays the same for a second (twenty at most), and returns it.</summary>
+    /// <summary>Runs the main thread until the screen stays the same for a second (a hundred at most), and returns it.</summary>
     public static string Settle(Application app)
     {
         string last = null, now = Describe(app);
         for (int i = 0; i < 100 && now != last; i++)
         {
-            Thread.Sleep(1000);
+            DeviceStubs.Platform.Pump(TimeSpan.FromSeconds(1));
             last = now;
             now = Describe(app);
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using DeviceStubs;
 using Ixtefen;
 using MySqlConnector;
@@ -34,24 +33,31 @@ namespace Tests
             SchoolServer.Program.Build(Server.TrimEnd('/'), Database, Data).StartAsync().Wait();
         }
 
-        /// <summary>A new phone: its own settings folder, no dialogs, servers pointed at the stand-ins, an empty database.</summary>
+        /// <summary>Servers pointed at the stand-ins, an empty database, and a new phone.</summary>
         public static void Fresh(string schoolServer = null)
         {
-            var home = Directory.CreateTempSubdirectory("school-phone").FullName;
-            Directory.CreateDirectory(Path.Combine(home, "Documents"));
-            Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("SCHOOL_SERVER", schoolServer ?? Server);
             Environment.SetEnvironmentVariable("FCM_SERVER", Server + "fcm/send");
             Environment.SetEnvironmentVariable("GRAPH_SERVER", Server + "graph/");
             Environment.SetEnvironmentVariable("GALLERY_FOLDER", null);
+            foreach (var table in new[] { "schools", "teacher", "pupils", "classes", "subj", "terms", "updates", "chat", "hw", "alerts", "fcm_messages", "feed_posts" })
+                Sql("TRUNCATE TABLE " + table);
+            Phone();
+        }
+
+        /// <summary>A new phone: this thread as its main thread, its own settings folder, no dialogs.</summary>
+        public static void Phone()
+        {
+            Platform.Init();
+            var home = Directory.CreateTempSubdirectory("school-phone").FullName;
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
+            Environment.SetEnvironmentVariable("HOME", home);
             lock (Platform.Shown)
             {
                 Platform.Shown.Clear();
                 Platform.Answers.Clear();
             }
             App.ExtrasTitle = null;
-            foreach (var table in new[] { "schools", "teacher", "pupils", "classes", "subj", "terms", "updates", "chat", "hw", "alerts", "fcm_messages", "feed_posts" })
-                Sql("TRUNCATE TABLE " + table);
         }
 
         public static int Sql(string sql, params object[] values)
@@ -99,11 +105,11 @@ namespace Tests
             var end = DateTime.Now.AddSeconds(seconds);
             while (true)
             {
+                Platform.Pump(TimeSpan.FromMilliseconds(20));
                 try { if (done()) return; }
                 catch (Exception) when (DateTime.Now < end) { }
                 if (DateTime.Now > end) throw new TimeoutException("waited for " + what + "\n" + Screen.Describe(Application.Current) + "\ndialogs: " +
                     string.Join(" / ", Platform.Shown.Select(d => d.Title + ": " + d.Message + " [" + string.Join(", ", d.Buttons) + "]")));
-                Thread.Sleep(50);
             }
         }
 
@@ -161,9 +167,10 @@ namespace Tests
                 Settings.SetSetting(namesAndValues[i], namesAndValues[i + 1]);
         }
 
-        /// <summary>Starts the app and logs in, ending on the MDP.</summary>
+        /// <summary>Starts the app on a new phone and logs in, ending on the MDP.</summary>
         public static App LoggedIn(int type, string school, string password)
         {
+            Phone();
             var app = Start();
             Login(app, type, school, password);
             Until(() => app.MainPage is MDP mdp && mdp.Master != null, "the menu");

@@ -3,6 +3,7 @@
 // application's tree (LoadApplication), finishing scroll requests, and showing alerts and action sheets by recording
 // them and answering with what a run or test queued before.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -34,8 +35,16 @@ namespace DeviceStubs
 
         static bool initialized;
 
+        /// <summary>The app's main thread: the thread that called Init, running the work posted to it while it pumps.</summary>
+        internal static readonly MainThread Main = new MainThread();
+
+        /// <summary>
+        /// Makes the calling thread the main thread (work left from before is dropped), and sets up
+        /// the platform once.
+        /// </summary>
         public static void Init()
         {
+            Main.Start();
             Device.PlatformServices = new PlatformServices();
             Device.SetIdiom(TargetIdiom.Phone);
             if (initialized) return;
@@ -57,6 +66,9 @@ namespace DeviceStubs
                 args.SetResult(answer as string);
             });
         }
+
+        /// <summary>Runs the work posted to the main thread for this long; the caller must be the main thread.</summary>
+        public static void Pump(TimeSpan time) => Main.Pump(time);
 
         static object Next(Dialog dialog)
         {
@@ -108,13 +120,13 @@ namespace DeviceStubs
 
     class PlatformServices : IPlatformServices
     {
-        public bool IsInvokeRequired => false;
+        public bool IsInvokeRequired => !Platform.Main.IsCurrent;
 
         public OSAppTheme RequestedTheme => OSAppTheme.Light;
 
         public string RuntimePlatform => Device.Android;
 
-        public void BeginInvokeOnMainThread(Action action) => action();
+        public void BeginInvokeOnMainThread(Action action) => Platform.Main.Post(_ => action(), null);
 
         public Ticker CreateTicker() => new StandTicker();
 
@@ -154,12 +166,40 @@ namespace DeviceStubs
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
-            timer = new Timer(_ => { if (!callback()) timer.Dispose(); }, null, interval, interval);
+            timer = new Timer(_ => Platform.Main.Post(__ => { if (!callback()) timer.Dispose(); }, null), null, interval, interval);
         }
 
         public void QuitApplication() { }
 
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(0, 0));
+    }
+
+    /// <summary>The main thread's queue, as the Android looper: posted work, and the continuations of awaits begun on it.</summary>
+    class MainThread : SynchronizationContext
+    {
+        BlockingCollection<(SendOrPostCallback, object)> queue = new BlockingCollection<(SendOrPostCallback, object)>();
+        Thread thread;
+
+        public bool IsCurrent => Thread.CurrentThread == thread;
+
+        public void Start()
+        {
+            thread = Thread.CurrentThread;
+            queue = new BlockingCollection<(SendOrPostCallback, object)>();
+            SetSynchronizationContext(this);
+        }
+
+        public override void Post(SendOrPostCallback d, object state) => queue.Add((d, state));
+
+        public void Pump(TimeSpan time)
+        {
+            var end = DateTime.UtcNow + time;
+            for (var left = time; left > TimeSpan.Zero; left = end - DateTime.UtcNow)
+            {
+                if (queue.TryTake(out var work, left))
+                    work.Item1(work.Item2);
+            }
+        }
     }
 
     /// <summary>The app's cache folder (UriImageSource keeps downloaded images there), under the temporary folder.</summary>
@@ -186,7 +226,7 @@ namespace DeviceStubs
     {
         Timer timer;
 
-        protected override void EnableTimer() => timer = new Timer(_ => SendSignals(), null, 16, 16);
+        protected override void EnableTimer() => timer = new Timer(_ => Platform.Main.Post(__ => SendSignals(), null), null, 16, 16);
 
         protected override void DisableTimer() => timer?.Dispose();
     }
