@@ -9,8 +9,6 @@ namespace Tests
 {
     public class PrincipalTests
     {
-        static string Pushes() => string.Join(" / ", Rows("SELECT targets, body FROM fcm_messages ORDER BY targets").Select(r => r["targets"] + ": " + r["body"]));
-
         static void Press(Page page, string pupil) =>
             Click(Screen.Visible<AbsenceItem>(page).Single(i => i.pname == pupil).FindByName<Button>("AbsButton"));
 

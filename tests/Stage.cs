@@ -78,6 +78,9 @@ namespace Tests
             return rows;
         }
 
+        /// <summary>What the FCM stand-in received, by target: "target: text" joined by " / ".</summary>
+        public static string Pushes() => string.Join(" / ", Rows("SELECT targets, body FROM fcm_messages ORDER BY targets").Select(r => r["targets"] + ": " + r["body"]));
+
         static MySqlCommand Command(MySqlConnection db, string sql, object[] values)
         {
             var command = new MySqlCommand(sql, db);

@@ -8,8 +8,6 @@ namespace Tests
 {
     public class TeacherTests
     {
-        static string Pushes() => string.Join(" / ", Rows("SELECT targets, body FROM fcm_messages ORDER BY id").Select(r => r["targets"] + ": " + r["body"]));
-
         static Entry Mark(Page sheet, string pupil) =>
             Screen.Visible<DegSheetItem>(sheet).Single(i => i.pname == pupil).FindByName<Entry>("Deg");
 
