@@ -18,7 +18,7 @@ namespace Ixtefen
             tp.Tapped += (s, e) =>
             {
                 // The sender is this bubble, not the recognizer.
-                OnDblClick(this, new EventArgs());
+                OnDblClick?.Invoke(this, new EventArgs());
 
             };
 

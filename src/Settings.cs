@@ -85,7 +85,7 @@ namespace Ixtefen
             string setValue = GetSetting(setName);
 
             // An absent or empty setting starts a new one-element array instead of being edited.
-            if (!string.IsNullOrEmpty(setValue))
+            if (!string.IsNullOrEmpty(setValue) && setValue != "[]")
             {
                 if (start)
                 {

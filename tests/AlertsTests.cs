@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using DeviceStubs;
 using Ixtefen;
 using Xamarin.Forms;
 using Xunit;
@@ -15,7 +16,6 @@ namespace Tests
         {
             Fresh();
             School();
-            Sql("INSERT INTO alerts (sid, alert, datetime) VALUES ('s1', 'قديم', '2026-01-01 08:00:00')");
             var gallery = Directory.CreateTempSubdirectory("gallery").FullName;
             File.WriteAllBytes(Path.Combine(gallery, "old.jpg"), new byte[] { 1 });
             File.WriteAllBytes(Path.Combine(gallery, "new.jpg"), new byte[] { 1, 2, 3 });
@@ -24,6 +24,7 @@ namespace Tests
             var app = LoggedIn(0, "s1", "mpass");
             Until(() => Shown(app) is Alerts, "the alerts");
             var alerts = Shown(app);
+            Assert.Equal("[]", Settings.GetSetting("alerts"));
             var images = Named<ImageList>(alerts, "ImageList");
 
             Click(Screen.Visible<Button>(images).Single());
@@ -32,8 +33,8 @@ namespace Tests
             Named<EditorGrows>(alerts, "SendEditorGrows").Text = "اجتماع أولياء الأمور";
             Click(Named<Button>(alerts, "Send"));
 
-            Until(() => Rows("SELECT * FROM alerts").Count == 2 && Rows("SELECT * FROM fcm_messages").Count == 1, "the alert stored and pushed");
-            var stored = Rows("SELECT alert, imgs FROM alerts WHERE alert <> 'قديم'").Single();
+            Until(() => Rows("SELECT * FROM alerts").Count == 1 && Rows("SELECT * FROM fcm_messages").Count == 1, "the alert stored and pushed");
+            var stored = Rows("SELECT alert, imgs FROM alerts").Single();
             Assert.Equal("اجتماع أولياء الأمور", stored["alert"]);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(Data, "tmp_images", (string)stored["imgs"])));
             var push = Rows("SELECT targets, body FROM fcm_messages").Single();
@@ -44,6 +45,15 @@ namespace Tests
             Assert.Equal("اجتماع أولياء الأمور", first.mes);
             Assert.True(first.ShowImages);
             Assert.Equal("", Named<EditorGrows>(alerts, "SendEditorGrows").Text);
+
+            Tap(first.FindByName<StackLayout>("MainStck"));
+            Platform.Pump(TimeSpan.FromMilliseconds(200));
+            Assert.Same(alerts, Shown(app));
+            Assert.Empty(Platform.Shown);
+            TapMenu(app, "التنبيهات العامة");
+            Until(() => Shown(app) is Alerts again && again != alerts, "the alerts opened again");
+            var reopened = Named<StackLayout>(Shown(app), "AlertsListListView").Children.Cast<ChatBubble>();
+            Assert.Equal("اجتماع أولياء الأمور", reopened.Single().mes);
         }
 
         [Fact]
@@ -73,7 +83,7 @@ namespace Tests
             Assert.Equal(24, Rows("SELECT * FROM alerts").Count);
             Assert.Empty(Rows("SELECT * FROM alerts WHERE alert = 'تنبيه 25'"));
             Assert.DoesNotContain("تنبيه 25", Settings.GetSetting("alerts"));
-            Assert.Contains(DeviceStubs.Platform.Shown, d => d.Message == "هل أنت متأكد من الحذف؟");
+            Assert.Contains(Platform.Shown, d => d.Message == "هل أنت متأكد من الحذف؟");
 
             app = LoggedIn(2, "s1", "ppass");
             Until(() => Shown(app) is Alerts, "the pupil's alerts");
