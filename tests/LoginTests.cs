@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using DeviceStubs;
 using Ixtefen;
 using Xamarin.Forms;
 using Xunit;
@@ -47,15 +48,13 @@ namespace Tests
             School(active: "No");
             app = Start();
             Login(app, 0, "s1", "mpass");
-            Until(() => Dialogs().Any(d => d.Message.Contains("صلاحية حساب المدرسة")), "inactive school");
+            Until(() => Platform.Shown.Any(d => d.Message.Contains("صلاحية حساب المدرسة")), "inactive school");
             Assert.True(Named<StackLayout>(app.MainPage, "EnterLayout").IsVisible);
-            Dialogs().Clear();
+            Platform.Shown.Clear();
             app = Start();
-            Until(() => Dialogs().Any(d => d.Message.Contains("صلاحية حساب المدرسة")), "still inactive on the next start");
+            Until(() => Platform.Shown.Any(d => d.Message.Contains("صلاحية حساب المدرسة")), "still inactive on the next start");
             Assert.IsType<Login>(app.MainPage);
         }
-
-        static System.Collections.Generic.List<DeviceStubs.Dialog> Dialogs() => DeviceStubs.Platform.Shown;
 
         [Fact]
         public void PrincipalPasswordChangedOnTheServer()
@@ -66,7 +65,7 @@ namespace Tests
             Sql("UPDATE schools SET passworde = 'new' WHERE ssid = 's1'");
 
             var app = Start();
-            Until(() => Dialogs().Any(d => d.Message.Contains("لقد تم تغيير كلمة المرور")), "password changed");
+            Until(() => Platform.Shown.Any(d => d.Message.Contains("لقد تم تغيير كلمة المرور")), "password changed");
             Assert.IsType<Login>(app.MainPage);
             Assert.True(Named<StackLayout>(app.MainPage, "EnterLayout").IsVisible);
         }
