@@ -43,6 +43,7 @@ namespace Ixtefen
             {
                 using var client = new HttpClient();
                 var response = await client.GetAsync(url);
+                response.EnsureSuccessStatusCode();
                 return await response.Content.ReadAsStringAsync();
             }
             catch
@@ -79,6 +80,8 @@ namespace Ixtefen
 
             if (string.IsNullOrEmpty(srv))
             {
+                LoadingLayout.IsVisible = false;
+                await DisplayAlert("خطأ", "لا يوجد اتصال بالانترنت", "OK");
                 return;
             }
 
@@ -86,7 +89,7 @@ namespace Ixtefen
 
             var array = json["data"] as JArray;
 
-            var next = json["paging"]["next"];
+            var next = json["paging"]?["next"];
             _nextLink = next != null ? next.ToString() : "";
 
             if (_nextLink == "")
@@ -169,6 +172,8 @@ namespace Ixtefen
                 var feed = await GetFeed(_nextLink);
                 if (string.IsNullOrEmpty(feed))
                 {
+                    MainLayout.IsVisible = true;
+                    LoadingLayout.IsVisible = false;
                     return;
                 }
                 var srv = feed;
@@ -182,7 +187,7 @@ namespace Ixtefen
 
                 var array = json["data"] as JArray;
 
-                var next = json["paging"]["next"];
+                var next = json["paging"]?["next"];
                 _nextLink = next != null ? next.ToString() : "";
 
                 if (_nextLink == "")
@@ -202,6 +207,7 @@ namespace Ixtefen
 
         private async void ChangeButton_OnClicked(object sender, EventArgs e)
         {
+            if (string.IsNullOrWhiteSpace(LinkEntry.Text)) return;
             ChangeButton.IsEnabled = false;
             var schoolSSID = Settings.GetJsonSubSetting("school", "ssid");
             var res = await Services.Insert("Update schools set fpage = '" + LinkEntry.Text.Trim().Replace("'", "''") + "' where ssid = '" + schoolSSID?.Replace("'", "''") + "'", "", "");

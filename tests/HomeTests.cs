@@ -25,6 +25,11 @@ namespace Tests
             Assert.Equal("http://127.0.0.1:9/p12.jpg", ((UriImageSource)Screen.Visible<Image>(posts.Children[0]).Single().Source).Uri.ToString());
 
             var next = Named<Label>(home, "NextLabel");
+            Sql("UPDATE feed_posts SET page = 'gone' WHERE page = 'noor'");
+            Tap(next);
+            Until(() => Named<StackLayout>(home, "MainLayout").IsVisible && !Named<StackLayout>(home, "LoadingLayout").IsVisible, "the posts back after a failed next");
+            Assert.Equal(10, posts.Children.Count);
+            Sql("UPDATE feed_posts SET page = 'noor' WHERE page = 'gone'");
             Tap(next);
             Until(() => posts.Children.Count == 2 && Named<StackLayout>(home, "MainLayout").IsVisible, "the last two");
             Assert.Equal(new[] { "منشور 2", "منشور 1" }, posts.Children.Select(p => Screen.Texts(p).Single()));
@@ -32,6 +37,10 @@ namespace Tests
 
             Click(home.ToolbarItems.Single(t => t.Text == "تغيير العنوان"));
             Assert.True(Named<StackLayout>(home, "ChangeLinkLayout").IsVisible);
+            Click(Named<Button>(home, "ChangeButton"));
+            DeviceStubs.Platform.Pump(System.TimeSpan.FromMilliseconds(200));
+            Assert.True(Named<Button>(home, "ChangeButton").IsEnabled);
+            Assert.Equal("noor", Rows("SELECT fpage FROM schools WHERE ssid = 's1'").Single()["fpage"]);
             Named<Entry>(home, "LinkEntry").Text = " other ";
             Click(Named<Button>(home, "ChangeButton"));
             Until(() => Said("تم التغيير"), "changed");
@@ -41,6 +50,17 @@ namespace Tests
             TapMenu(app, "التبليغات");
             Until(() => Screen.Texts(Shown(app)).Contains("صفحة أخرى"), "the new page's posts");
             Assert.Empty(Shown(app).ToolbarItems);
+
+            // A page the feed server doesn't know: the cached posts stay; with none cached, the user is told.
+            Sql("UPDATE schools SET fpage = 'nopage' WHERE ssid = 's1'");
+            app = Start();
+            Until(() => app.MainPage is MDP mdp && mdp.Master != null, "the menu");
+            TapMenu(app, "التبليغات");
+            Until(() => Named<StackLayout>(Shown(app), "MainLayout").IsVisible && Screen.Texts(Shown(app)).Contains("صفحة أخرى"), "the cached posts");
+            app = LoggedIn(2, "s1", "ppass");
+            TapMenu(app, "التبليغات");
+            Until(() => Said("لا يوجد اتصال بالانترنت"), "the message");
+            Assert.False(Named<StackLayout>(Shown(app), "LoadingLayout").IsVisible);
         }
     }
 }

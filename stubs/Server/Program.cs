@@ -2,7 +2,8 @@
 // - the school server: serverpost.php (get, getDictionary, put), tmpimageupload.php, tmp_images/ and
 //   gr_files/ (folders under its data folder);
 // - the FCM send endpoint, fcm/send: checks each message's form and records it in fcm_messages;
-// - the page feed (Graph), graph/<page>/feed: the posts of feed_posts, newest first.
+// - the page feed (Graph), graph/<page>/feed: the posts of feed_posts, newest first; a page with no
+//   posts stored is unknown: 404 and an error object.
 // Start: dotnet run --project stubs/Server -- --port 5080 --data server-data
 // (the database: the setting SCHOOL_DB, a MySqlConnector connection string).
 using System;
@@ -145,6 +146,10 @@ namespace SchoolServer
                         data.Add(post);
                     }
                 }
+                var count = new MySqlCommand("SELECT COUNT(*) FROM feed_posts WHERE page = @page", db);
+                count.Parameters.AddWithValue("@page", page);
+                if (data.Count == 0 && Convert.ToInt64(await count.ExecuteScalarAsync()) == 0)
+                    return Results.Json(new { error = new { message = "Unknown page: " + page, code = 803 } }, statusCode: 404);
                 var paging = new JsonObject();
                 if (data.Count > limit)
                 {
