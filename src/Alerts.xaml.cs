@@ -195,7 +195,7 @@ namespace Ixtefen
             AlertsListListView.Children.Insert(0, msg);
 
             Settings.AppendSetting("alerts", true,
-                "{\"id\":\"0\",\"sid\":\"" + ssid + "\",\"alert\":" + JsonConvert.ToString(SendEditorGrows.Text.Trim()) + ",\"datetime\":\"" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"imgs\":\"" + imguploadresult + "\"}");
+                "{\"id\":\"0\",\"sid\":\"" + ssid + "\",\"alert\":" + JsonConvert.ToString(SendEditorGrows.Text.Trim()) + ",\"datetime\":\"" + DateTime.Now.AddHours(-10).ToString("yyyy-MM-dd HH:mm:ss") + "\",\"imgs\":\"" + imguploadresult + "\"}");
 
             NotFound.IsVisible = false;
             SendEditorGrows.Text = "";

@@ -249,7 +249,7 @@ namespace Ixtefen
 
                     // SetSetting opens its own connection, which is why this one was closed first.
                     // The rewritten array is saved even when nothing was filtered out.
-                    SetSetting(setName, newArr.ToString());
+                    SetSetting(setName, newArr.ToString(Formatting.None));
 
                     return true;
                 }

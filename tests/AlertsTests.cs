@@ -54,6 +54,8 @@ namespace Tests
             Until(() => Shown(app) is Alerts again && again != alerts, "the alerts opened again");
             var reopened = Named<StackLayout>(Shown(app), "AlertsListListView").Children.Cast<ChatBubble>();
             Assert.Equal("اجتماع أولياء الأمور", reopened.Single().mes);
+            var shownTime = DateTime.ParseExact(reopened.Single().mdate, "dd/MM/yyyy HH:mm", null);
+            Assert.InRange(shownTime, DateTime.Now.AddMinutes(-5), DateTime.Now);
         }
 
         [Fact]
@@ -84,6 +86,12 @@ namespace Tests
             Assert.Empty(Rows("SELECT * FROM alerts WHERE alert = 'تنبيه 25'"));
             Assert.DoesNotContain("تنبيه 25", Settings.GetSetting("alerts"));
             Assert.Contains(Platform.Shown, d => d.Message == "هل أنت متأكد من الحذف؟");
+            Named<EditorGrows>(alerts, "SendEditorGrows").Text = "عطلة";
+            Click(Named<Button>(alerts, "Send"));
+            Until(() => Named<EditorGrows>(alerts, "SendEditorGrows").Text == "", "the alert sent");
+            TapMenu(app, "التنبيهات العامة");
+            Until(() => Shown(app) is Alerts again && again != alerts, "the alerts opened again");
+            Assert.Equal(new[] { "عطلة", "تنبيه 24" }, Named<StackLayout>(Shown(app), "AlertsListListView").Children.Cast<ChatBubble>().Take(2).Select(b => b.mes));
 
             app = LoggedIn(2, "s1", "ppass");
             Until(() => Shown(app) is Alerts, "the pupil's alerts");
