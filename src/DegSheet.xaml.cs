@@ -87,12 +87,12 @@ namespace Ixtefen
 
         private async void Save_OnClicked(object sender, System.EventArgs e)
         {
-            if (pterm == "شهري" && string.IsNullOrWhiteSpace( TitlEntry.Text))
+            if (TitleLayout.IsVisible && string.IsNullOrWhiteSpace( TitlEntry.Text))
             {
                 await DisplayAlert("إدخال درجات", "أدخل العنوان", "OK");
                 return;
             }
-            if(pterm == "شهري")
+            if(TitleLayout.IsVisible)
             {
                 pterm = TitlEntry.Text.Trim().Replace(")","").Replace("(", "")+ " (" +DegEntry.Text +")tmmdeg" ;  
             }
@@ -108,12 +108,12 @@ namespace Ixtefen
         private async void MenuItem_OnClicked(object sender, System.EventArgs e)
         {
             string tag = "tdeg@";
-            if (pterm == "شهري" && string.IsNullOrWhiteSpace(TitlEntry.Text))
+            if (TitleLayout.IsVisible && string.IsNullOrWhiteSpace(TitlEntry.Text))
             {
                 await DisplayAlert("إدخال درجات", "أدخل العنوان", "OK");
                 return;
             }
-            if(pterm == "شهري")
+            if(TitleLayout.IsVisible)
             {
                 pterm = TitlEntry.Text.Trim().Replace(")", "").Replace("(", "") + " (" + DegEntry.Text + ")tmmdeg";
                 tag = "tmdeg@";
@@ -151,7 +151,7 @@ namespace Ixtefen
 
         public static bool IsNumeric(string s)
         {
-            return s.Replace("%", "").All(char.IsDigit);
+            return s.All(char.IsDigit);
         }
 
         private static string SqlText(string value)
@@ -180,12 +180,12 @@ namespace Ixtefen
             bool sure = await DisplayAlert("درجات", "هل أنت متأكد من الحذف؟", "نعم", "لا");
             if (sure == false) { return; }
             string tag = "tdeg@";
-            if (pterm == "شهري" && string.IsNullOrWhiteSpace(TitlEntry.Text))
+            if (TitleLayout.IsVisible && string.IsNullOrWhiteSpace(TitlEntry.Text))
             {
                 await DisplayAlert("إدخال درجات", "أدخل العنوان", "OK");
                 return;
             }
-            if(pterm == "شهري")
+            if(TitleLayout.IsVisible)
             {
                 pterm = TitlEntry.Text.Trim().Replace(")", "").Replace("(", "") + " (" + DegEntry.Text + ")tmmdeg";
                 tag = "tmdeg@";

@@ -39,7 +39,7 @@ namespace Ixtefen  {
 		private void Deg_OnTextChanged(object sender, TextChangedEventArgs e){
 
 			try{
-				if (IsNumeric (this.Deg.Text) && Convert.ToInt32 (e.NewTextValue) > xMax) {
+				if (IsNumeric (this.Deg.Text) && Convert.ToInt32 (e.NewTextValue.Replace ("%", "")) > xMax) {
 					this.Deg.Text = e.OldTextValue;
 				} else if(this.Deg.Text == "00" || this.Deg.Text == "ص") {
 					// Setting Text runs this handler again, which then accepts "صفر" and raises

@@ -27,7 +27,9 @@ namespace Tests
             School();
             var app = LoggedIn(1, "s1", "tpass");
             var sheet = OpenGrades(app, "شهري جديد");
-            Named<Entry>(sheet, "TitlEntry").Text = "اختبار";
+            Named<Entry>(sheet, "DegEntry").Text = "%50";
+            Named<Entry>(sheet, "DegEntry").Text = "100";
+            Named<Entry>(sheet, "TitlEntry").Text = "مسودة";
             Mark(sheet, "علي").Text = "150";
             Assert.Equal("", Mark(sheet, "علي").Text);
             Mark(sheet, "علي").Text = "15";
@@ -41,11 +43,13 @@ namespace Tests
 
             Click(sheet.ToolbarItems.Single(t => t.Text == "حفظ"));
             Until(() => Said("تم الحفظ"), "saved");
-            Assert.Equal("@1|85@@2|45@", Settings.GetSetting("tdeg@c1@sb1@اختبار (100)tmmdeg"));
+            Assert.Equal("@1|85@@2|45@", Settings.GetSetting("tdeg@c1@sb1@مسودة (100)tmmdeg"));
+            Named<Entry>(sheet, "TitlEntry").Text = "اختبار";
             Click(sheet.ToolbarItems.Single(t => t.Text == "إرسال"));
             Until(() => Said("تم الإرسال") && Pushes() != "", "sent");
             Assert.Equal("@1|85@@2|45@", Rows("SELECT value FROM updates WHERE ukey = 'tmdeg@c1@sb1@اختبار (100)' AND sid = 's1'").Single()["value"]);
             Assert.Equal("/topics/class_s1_c1: درجات - اختبار", Pushes());
+            Assert.Equal("@1|85@@2|45@", Settings.GetSetting("tdeg@c1@sb1@اختبار (100)tmmdeg"));
 
             sheet = OpenGrades(app, "اختبار (100)");
             Assert.Contains("اختبار (100)", DeviceStubs.Platform.Shown.Last().Buttons);
