@@ -77,7 +77,7 @@ namespace Ixtefen
                 l1.Text = term["namee"].ToString();
                 l1.TextColor = Color.Black;
                 l1.FontSize = 16;
-                subj.VerticalOptions = LayoutOptions.FillAndExpand;
+                l1.VerticalOptions = LayoutOptions.FillAndExpand;
                 l1.HorizontalTextAlignment = TextAlignment.Center;
                 l1.VerticalTextAlignment = TextAlignment.Center;
                 l1.HorizontalOptions = LayoutOptions.FillAndExpand;
@@ -177,12 +177,13 @@ namespace Ixtefen
         }
 
         /// <summary>
-        /// Strips marker words and '%' so the rest parses as an integer. "معفو" counts as 50.
+        /// Strips marker words and '%' so the rest parses as an integer. "معفو" counts as 50 and
+        /// "صفر" as 0.
         /// Anything left that is not numeric throws FormatException.
         /// </summary>
         private int DegCleaner(string deg)
         {
-            return (Convert.ToInt32(deg.Replace("صفر", "").Replace("م", "").Replace("غ", "").Replace("%", "").Replace("معفو", "50")));
+            return (Convert.ToInt32(deg.Replace("معفو", "50").Replace("صفر", "0").Replace("م", "").Replace("غ", "").Replace("%", "")));
         }
 
         /// <summary>

@@ -196,7 +196,7 @@ namespace Ixtefen
 
                 var values = new Dictionary<string, string>();
                 values.Add("psubj", "Select * From subj Where cid = '" + Settings.GetJsonSubSetting("pupillogin", "cid") + "'");
-                values.Add("pupildata", "Select * From pupils Where passworde = '" + Settings.GetJsonSubSetting("pupillogin", "passworde") + "'");
+                values.Add("pupildata", Services.Bind("Select * From pupils Where id = ?", Settings.GetJsonSubSetting("pupillogin", "id")));
                 values.Add("pterms", "Select * From terms Where cid = '" + Settings.GetJsonSubSetting("pupillogin", "cid") + "'");
                 values.Add("pupdates", "Select * From updates Where value Like '%@" + Settings.GetJsonSubSetting("pupillogin", "id") + "|%' AND value not like '%@" + Settings.GetJsonSubSetting("pupillogin", "id") + "|حاضر@%'");
                 values.Add("about", "Select about From schools Where ssid = '" + sid + "'");

@@ -42,6 +42,15 @@ namespace Tests
             Assert.Equal(Color.Black, Box(1, 0).DColor);
             Assert.Equal(new[] { "الثالث", "الفصل الأول" }, Screen.Texts(Named<StackLayout>(deg, "NatLayout")));
             Assert.Equal(new[] { "77", "الرياضيات | اختبار (100)" }, Screen.Texts(Named<StackLayout>(deg, "TDegLayout")));
+            Assert.Equal("صفر", Box(2, 0).D);
+            Assert.Equal(Color.Maroon, Box(2, 0).DColor);
+
+            // A pupil of another school with Karim's password sees his own grades.
+            Sql("INSERT INTO pupils (sid, cid, namee, passworde, deg, g) VALUES ('s2', 'c1', 'سعد', 'ppass', 'd@re@T1!60!', '')");
+            app = LoggedIn(2, "s2", "ppass");
+            TapMenu(app, "الدرجات");
+            grid = Named<Grid>(Assert.IsType<Deg>(Shown(app)), "DeGrid");
+            Assert.Equal("60", Box(1, 1).D);
         }
 
         [Fact]

@@ -96,7 +96,7 @@ namespace Tests
             Sql("INSERT INTO classes (id2, sid, namee) VALUES ('c1', 's1', 'الأول أ'), ('c2', 's1', 'الأول ب')");
             Sql("INSERT INTO teacher (sid, namee, passworde) VALUES ('s1', 'سالم', 'tpass')");
             Sql("INSERT INTO pupils (sid, cid, namee, passworde, token, deg, g) VALUES " +
-                "('s1', 'c1', 'كريم', 'ppass', 'tok-karim', 'd@re@T1!85!$d@ar@T1!30!$d@re@T2!40!غ$R@T1!الثالث', ''), " +
+                "('s1', 'c1', 'كريم', 'ppass', 'tok-karim', 'd@re@T1!85!$d@ar@T1!30!$d@re@T2!40!غ$d@ar@T2!صفر!$R@T1!الثالث', ''), " +
                 "('s1', 'c1', 'علي', 'ppass2', 'tok-ali', '', ''), " +
                 "('s1', 'c2', 'زيد', 'ppass3', '', '', '')");
             Sql("INSERT INTO subj (id2, sid, cid, namee, teacher) VALUES ('sb1', 's1', 'c1', 'الرياضيات', 'سالم'), ('sb2', 's1', 'c1', 'اللغة العربية', 'سالم')");
