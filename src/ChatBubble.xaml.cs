@@ -73,14 +73,17 @@ namespace Ixtefen
             }
         }
 
+        private string xType;
+
         public string type
         {
             get
             {
-                return this.DateLabel.Text;
+                return xType;
             }
             set
             {
+                xType = value;
 
                 // Ls and Rs are the 50-wide spacers on either side of the frame, so "R" shows only
                 // the left one and pushes the bubble to the right. Any value other than "R", "L"

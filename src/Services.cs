@@ -74,7 +74,7 @@ namespace Ixtefen
                     {
                         queries += ", ";
                     }
-                    queries = queries + "{\"t\" : \"" + q.Key + "\",\"q\" : \"" + q.Value + "\"}";
+                    queries = queries + "{\"t\" : \"" + q.Key + "\",\"q\" : " + Newtonsoft.Json.JsonConvert.ToString(q.Value) + "}";
                 }
                 var query = "[" + queries + "]";
                 
