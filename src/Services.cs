@@ -29,9 +29,7 @@ namespace Ixtefen
                     client.DefaultRequestHeaders.ConnectionClose = true;
                     HttpContent content = new FormUrlEncodedContent(nvc);
                     var req = await client.PostAsync(Urlpost, content);
-                    var responseString = await req.Content.ReadAsStringAsync();
-
-                    return responseString;
+                    return await req.Content.ReadAsStringAsync();
                 }
             }
             catch (Exception)
@@ -55,7 +53,7 @@ namespace Ixtefen
                     HttpContent content = new FormUrlEncodedContent(nvc);
                     var req = await client.PostAsync(Urlpost, content);
                     var responseString = await req.Content.ReadAsStringAsync();
-                    Settings.SetSetting(settingName, responseString.ToString());
+                    Settings.SetSetting(settingName, responseString);
                 }
             }
             catch (Exception)
@@ -120,8 +118,7 @@ namespace Ixtefen
                     HttpContent content = new FormUrlEncodedContent(nvc);
                     var req = await client.PostAsync(Urlpost, content);
                     var responseString = await req.Content.ReadAsStringAsync();
-                    var success = (responseString == "done");
-                    return success;
+                    return responseString == "done";
                 }
             }
             catch
