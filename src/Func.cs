@@ -4,38 +4,38 @@ namespace Ixtefen
 {
     class Func
     {
-        public static string TimeAgeText(DateTime ddx)
+        public static string TimeAgeText(DateTime date)
         {
             try
             {
-                // A future ddx gives a negative span, so every check fails and the default phrase
+                // A future date gives a negative span, so every check fails and the default phrase
                 // is returned.
-                TimeSpan age = DateTime.Now - ddx;
-                string age2 = "قبل أقل من دقيقة";
+                TimeSpan age = DateTime.Now - date;
+                string ageText = "قبل أقل من دقيقة";
                 // Checks run smallest unit first, so each later match overwrites the phrase and
                 // the largest nonzero unit wins; reordering would break this.
                 if (age.Minutes > 0)
                 {
-                    age2 = "قبل " + age.Minutes + " دقيقة";
+                    ageText = "قبل " + age.Minutes + " دقيقة";
                 }
                 if (age.Hours > 0)
                 {
-                    age2 = "قبل " + age.Hours + " ساعة";
+                    ageText = "قبل " + age.Hours + " ساعة";
                 }
                 if (age.Days > 0)
                 {
-                    age2 = "قبل " + age.Days + " يوم";
+                    ageText = "قبل " + age.Days + " يوم";
                 }
                 // Months are 30-day blocks, e.g. 75 days gives 2.
                 if (age.Days / 30 > 0)
                 {
-                    age2 = "قبل " + (age.Days / 30) + " شهر";
+                    ageText = "قبل " + (age.Days / 30) + " شهر";
                 }
                 if (age.Days / 365 > 0)
                 {
-                    age2 = "قبل " + (age.Days / 365) + " سنة";
+                    ageText = "قبل " + (age.Days / 365) + " سنة";
                 }
-                return age2;
+                return ageText;
             }
             catch
             {
