@@ -13,27 +13,27 @@ namespace Ixtefen
         {
             InitializeComponent();
 
-            if (Settings.GetSetting("LoginType") == null || Settings.GetSetting("LoginType").ToString() == "")
+            if (Settings.GetSetting("LoginType") == null || Settings.GetSetting("LoginType") == "")
             {
                 EnterLayout.IsVisible = true;
                 LoadingLayout.IsVisible = false;
                 NoConnectionLayout.IsVisible = false;
-            } else if (Settings.GetSetting("LoginType").ToString() == "0" && Settings.GetSetting("school") == null)
+            } else if (Settings.GetSetting("LoginType") == "0" && Settings.GetSetting("school") == null)
             {
                 EnterLayout.IsVisible = true;
                 LoadingLayout.IsVisible = false;
                 NoConnectionLayout.IsVisible = false;
-            } else if (Settings.GetSetting("LoginType").ToString() == "1" && Settings.GetSetting("teacherlogin") == null)
+            } else if (Settings.GetSetting("LoginType") == "1" && Settings.GetSetting("teacherlogin") == null)
             {
                 EnterLayout.IsVisible = true;
                 LoadingLayout.IsVisible = false;
                 NoConnectionLayout.IsVisible = false;
-            } else if (Settings.GetSetting("LoginType").ToString() == "2" && Settings.GetSetting("pupillogin") == null)
+            } else if (Settings.GetSetting("LoginType") == "2" && Settings.GetSetting("pupillogin") == null)
             {
                 EnterLayout.IsVisible = true;
                 LoadingLayout.IsVisible = false;
                 NoConnectionLayout.IsVisible = false;
-            } else if (Settings.GetSetting("LoginType").ToString() == "0" || Settings.GetSetting("LoginType").ToString() == "1" || Settings.GetSetting("LoginType").ToString() == "2")
+            } else if (Settings.GetSetting("LoginType") == "0" || Settings.GetSetting("LoginType") == "1" || Settings.GetSetting("LoginType") == "2")
             {
                 GetAllData();
             }
@@ -280,11 +280,11 @@ namespace Ixtefen
 
         bool CheckForModerPasswordChanged()
         {
-            var OnlintPasswored = Settings.GetJsonSubSetting("active", "passworde");
-            var LocalPasswored = Settings.GetJsonSubSetting("school", "passworde");
+            var onlinePassword = Settings.GetJsonSubSetting("active", "passworde");
+            var localPassword = Settings.GetJsonSubSetting("school", "passworde");
             try
             {
-                if (!String.IsNullOrWhiteSpace(OnlintPasswored) && OnlintPasswored == LocalPasswored )
+                if (!String.IsNullOrWhiteSpace(onlinePassword) && onlinePassword == localPassword )
                 {
                     return true;
                 }
