@@ -23,10 +23,10 @@ namespace Ixtefen
             {
                 SendLayout.IsVisible = false;
             }
-            GetAlrtsData();
+            GetAlertsData();
         }
 
-        public void GetAlrtsData()
+        public void GetAlertsData()
         {
             var msg = Settings.GetSetting("alerts");
             if (string.IsNullOrEmpty(msg))
@@ -37,14 +37,12 @@ namespace Ixtefen
 
             var alertsArray = JArray.Parse(msg);
 
-            var arr = alertsArray.OrderByDescending(x => x["datetime"]).ToList();
-            
-            JTokens = arr;
+            JTokens = alertsArray.OrderByDescending(x => x["datetime"]).ToList();
 
-            var fq = arr.Take(10);
-            TokenToScroll(fq);
-            var ccc = fq.Count();
-            for (var i = 0; i < ccc; i++)
+            var first10 = JTokens.Take(10);
+            TokenToScroll(first10);
+            var count = first10.Count();
+            for (var i = 0; i < count; i++)
             {
                 JTokens.RemoveAt(0);
             }
@@ -58,9 +56,9 @@ namespace Ixtefen
 
         }
 
-        void TokenToScroll(IEnumerable<JToken> tt)
+        void TokenToScroll(IEnumerable<JToken> tokens)
         {
-            foreach (var t in tt)
+            foreach (var t in tokens)
             {
                 var msg = new ChatBubble
                 {
@@ -102,9 +100,9 @@ namespace Ixtefen
 
         private async void DeleteThis(ChatBubble b, JToken tok)
         {
-            var dres = await DisplayAlert("التنبيهات العامة", "هل أنت متأكد من الحذف؟", "نعم", "لا");
+            var sure = await DisplayAlert("التنبيهات العامة", "هل أنت متأكد من الحذف؟", "نعم", "لا");
 
-            if (!dres) return;
+            if (!sure) return;
 
             try
             {
@@ -212,21 +210,21 @@ namespace Ixtefen
         {
             var res = "";
 
-            foreach (var by in list)
+            foreach (var bytes in list)
             {
                 var folder =
                     await FileSystem.Current.LocalStorage.CreateFolderAsync("TempImages",
                         CreationCollisionOption.OpenIfExists);
                 var file = await folder.CreateFileAsync("tempimg.jpg", CreationCollisionOption.ReplaceExisting);
                 var fs = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite);
-                await fs.WriteAsync(by, 0, by.Length);
+                await fs.WriteAsync(bytes, 0, bytes.Length);
                 fs.Close();
 
                 try
                 {
-                    var WebClient = new WebClient();
-                    WebClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-                    var result = await WebClient.UploadFileTaskAsync(
+                    var webClient = new WebClient();
+                    webClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+                    var result = await webClient.UploadFileTaskAsync(
                         Services.UrlImageUpload,
                         "POST", file.Path);
                     var response = Encoding.UTF8.GetString(result, 0, result.Length);
@@ -236,9 +234,8 @@ namespace Ixtefen
                     res += response.Replace("done--", "");
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var x = ex.Message;
                     return null;
                 }
             }
