@@ -35,28 +35,28 @@ namespace Ixtefen
 				DisplayAlert("تقييم", "لا يوجد طلاب", "OK");
 				return;
 			}
-			foreach (var fq in JArray.Parse(Settings.GetSetting("tpdata")).Where(xx => xx["cid"].ToString() == cid))
+			foreach (var pupil in JArray.Parse(Settings.GetSetting("tpdata")).Where(xx => xx["cid"].ToString() == cid))
 			{
-				if (e.Contains("@" + fq["id"] + "|جيد جداً@"))
+				if (e.Contains("@" + pupil["id"] + "|جيد جداً@"))
 				{
-					fList.Add(new EvalItemsample {state = "جيد جداً", pid = (Int32) fq["id"], pname = fq["namee"].ToString()});
-				} else if (e.Contains("@" + fq["id"] + "|جيد@"))
+					fList.Add(new EvalItemsample {state = "جيد جداً", pid = (Int32) pupil["id"], pname = pupil["namee"].ToString()});
+				} else if (e.Contains("@" + pupil["id"] + "|جيد@"))
 				{
-					fList.Add(new EvalItemsample {state = "جيد", pid = (Int32) fq["id"], pname = fq["namee"].ToString()});
+					fList.Add(new EvalItemsample {state = "جيد", pid = (Int32) pupil["id"], pname = pupil["namee"].ToString()});
 				}
-				else if (e.Contains("@" + fq["id"] + "|متوسط@"))
+				else if (e.Contains("@" + pupil["id"] + "|متوسط@"))
 				{
-					fList.Add(new EvalItemsample {state = "متوسط", pid = (Int32) fq["id"], pname = fq["namee"].ToString()});
-				} else if (e.Contains("@" + fq["id"] + "|مقبول@"))
+					fList.Add(new EvalItemsample {state = "متوسط", pid = (Int32) pupil["id"], pname = pupil["namee"].ToString()});
+				} else if (e.Contains("@" + pupil["id"] + "|مقبول@"))
 				{
-					fList.Add(new EvalItemsample {state = "مقبول", pid = (Int32) fq["id"], pname = fq["namee"].ToString()});
-				} else if (e.Contains("@" + fq["id"] + "|متدني@"))
+					fList.Add(new EvalItemsample {state = "مقبول", pid = (Int32) pupil["id"], pname = pupil["namee"].ToString()});
+				} else if (e.Contains("@" + pupil["id"] + "|متدني@"))
 				{
-					fList.Add(new EvalItemsample {state = "متدني", pid = (Int32) fq["id"], pname = fq["namee"].ToString()});
+					fList.Add(new EvalItemsample {state = "متدني", pid = (Int32) pupil["id"], pname = pupil["namee"].ToString()});
 				}
 				else
 				{
-					fList.Add(new EvalItemsample {state = "ممتاز", pid = (Int32) fq["id"], pname = fq["namee"].ToString()});
+					fList.Add(new EvalItemsample {state = "ممتاز", pid = (Int32) pupil["id"], pname = pupil["namee"].ToString()});
 				}
 			}
 			try
@@ -90,9 +90,9 @@ namespace Ixtefen
 		async void Save_OnClicked(object sender, EventArgs e)
 		{
 			string sav = "";
-			foreach (var fq in fList)
+			foreach (var pupil in fList)
 			{
-				sav += "@" + fq.pid + "|" + fq.state + "@";
+				sav += "@" + pupil.pid + "|" + pupil.state + "@";
 			}
 			Settings.SetSetting("eval@" + pcid + "@" + psubjid, sav);
 			await DisplayAlert("حفظ", "تم الحفظ", "OK");
@@ -105,27 +105,26 @@ namespace Ixtefen
 		async void MenuItem_OnClicked(object sender, EventArgs e)
 		{
 			string sav = "";
-			foreach (var fq in fList)
+			foreach (var pupil in fList)
 			{
-				sav += "@" + fq.pid + "|" + fq.state + "@";
+				sav += "@" + pupil.pid + "|" + pupil.state + "@";
 			}
 			Settings.SetSetting("eval@" + pcid + "@" + psubjid, sav);
 			string title = "تقييم - " + Title;
 			string key = "eval@" + pcid + "@" + psubjid;
-			string val = sav;
 
-			var ibg = Settings.GetJsonSubSetting("teacherlogin", "sid");
-			var eval = @"INSERT INTO updates(title, ukey, value, sid) VALUES('" + SqlEscape(title) + "', '" + SqlEscape(key) + "', '" +
-			           SqlEscape(val) + "', '" + SqlEscape(ibg) + "')  ON DUPLICATE KEY UPDATE title = VALUES(title), value = VALUES(value), datetime = NOW()";
-			var Results = await Services.Insert(eval, "", "");
-			if (Results == false)
+			var ssid = Settings.GetJsonSubSetting("teacherlogin", "sid");
+			var query = @"INSERT INTO updates(title, ukey, value, sid) VALUES('" + SqlEscape(title) + "', '" + SqlEscape(key) + "', '" +
+			           SqlEscape(sav) + "', '" + SqlEscape(ssid) + "')  ON DUPLICATE KEY UPDATE title = VALUES(title), value = VALUES(value), datetime = NOW()";
+			var done = await Services.Insert(query, "", "");
+			if (done == false)
 			{
 				await DisplayAlert("تقييم", "فشل الإرسال", "OK");
 				return;
 			}
 			
 			var sub = await Settings.aGetJsonSubSettingWhere("tsubj", "namee", "id2", psubjid);
-			PushMessageSender.SendMessage("/topics/class_" + ibg + "_" + pcid, "التقييم", "تقييم - " + sub, false, "");
+			PushMessageSender.SendMessage("/topics/class_" + ssid + "_" + pcid, "التقييم", "تقييم - " + sub, false, "");
 			
 			await DisplayAlert("تقييم", "تم الإرسال", "OK");
 		}
