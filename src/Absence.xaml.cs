@@ -113,8 +113,7 @@ namespace Ixtefen
         {
 
             var answer = await DisplayActionSheet("ماذا تريد أن ترسل؟", "الغاء", null, "هذه الشعبة فقط", "جميع الشعب");
-            var date1 = datePicker2.Date;
-            var dated = date1.ToString("dd/MM/yyyy");
+            var dated = datePicker2.Date.ToString("dd/MM/yyyy");
             if (answer == "هذه الشعبة فقط")
             {
 
@@ -134,9 +133,8 @@ namespace Ixtefen
 
                 string title = "غيابات - " +classtodo2["namee"] +" - "+ dated;
                 string key = "abs" + "@" + classtodo2["id2"] + "@" + dated;
-                string value = sabse;
                 if (await Services.Insert("INSERT INTO updates (title, ukey, value, sid) VALUES ( '" + SqlEscape(title) + "', '" +
-                                          SqlEscape(key) + "', '" + SqlEscape(value) + "', '" + SqlEscape(Settings.GetJsonSubSetting("school", "ssid")) +
+                                          SqlEscape(key) + "', '" + SqlEscape(sabse) + "', '" + SqlEscape(Settings.GetJsonSubSetting("school", "ssid")) +
                                           "')  ON DUPLICATE KEY UPDATE title = VALUES(title), value = VALUES(value), datetime=NOW()", "", "") == false)
                 {
                     await DisplayAlert("غيابات", "فشل الإرسال", "OK");
@@ -164,8 +162,6 @@ namespace Ixtefen
                     }
 
                     await DisplayAlert("غيابات", "تم الإرسال", "OK");
-                    tokensA = null;
-                    tokensB = null;
                 }
             }
             else if (answer == "جميع الشعب")
@@ -182,15 +178,15 @@ namespace Ixtefen
 
                 var myDatabase = new SQLite.SQLiteConnection(Settings.DatabasePath, true);
 
-                var t22 = myDatabase.Query<SettingItem>(
+                var daySettings = myDatabase.Query<SettingItem>(
                     "Select * From SettingItem where setName Like 'abs@%' and setName Like ?", "%" + dated + "%");
                 myDatabase.Close();
 
-                if (t22.Count == 0)
+                if (daySettings.Count == 0)
                     return;
 
                 var sabss = "";
-                foreach (var t in t22)
+                foreach (var t in daySettings)
                 {
                     sabss += t.setValue;
                 }
@@ -198,7 +194,7 @@ namespace Ixtefen
                 List<AbsenceItemsample> Absences = new List<AbsenceItemsample>();
 
                 foreach (var t in sabss.Replace("@@", "@").Split("@".ToCharArray(),
-                    StringSplitOptions.RemoveEmptyEntries).ToArray())
+                    StringSplitOptions.RemoveEmptyEntries))
                 {
                     Absences.Add(new AbsenceItemsample
                     {
@@ -213,8 +209,7 @@ namespace Ixtefen
 
                 var title = "غيابات - جميع الشعب - " + dated;
                 var key = "abs" + "@" + "all" + "@" + dated;
-                var value = sabss;
-                if (await Services.Insert("INSERT INTO updates (title, ukey, value, sid) VALUES ('" + SqlEscape(title) + "', '" + SqlEscape(key) + "', '" + SqlEscape(value) + "', '" + SqlEscape(Settings.GetJsonSubSetting("school", "ssid")) + "') ON DUPLICATE KEY UPDATE title = VALUES(title), value = VALUES(value), datetime=NOW()", "", "") == false)
+                if (await Services.Insert("INSERT INTO updates (title, ukey, value, sid) VALUES ('" + SqlEscape(title) + "', '" + SqlEscape(key) + "', '" + SqlEscape(sabss) + "', '" + SqlEscape(Settings.GetJsonSubSetting("school", "ssid")) + "') ON DUPLICATE KEY UPDATE title = VALUES(title), value = VALUES(value), datetime=NOW()", "", "") == false)
                 {
                     await DisplayAlert("غيابات", "فشل الإرسال", "OK");
                 }
@@ -240,8 +235,6 @@ namespace Ixtefen
                     }
 
                     await DisplayAlert("غيابات", "تم الإرسال", "OK");
-                    tokensA = null;
-                    tokensB = null;
                 }
             }
         }
