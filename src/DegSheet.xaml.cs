@@ -133,10 +133,9 @@ namespace Ixtefen
 
             string ntitle = "درجات - " + Title.Replace("شهري", TitlEntry.Text);
             string nkey = tag +pcid+"@"+psubjid+"@"+pterm.Replace("tmmdeg","");
-            string nvalue= tobesent;
             string ssid = Settings.GetJsonSubSetting("teacherlogin", "sid");
 
-            bool suc = await Services.Insert("INSERT INTO updates (title, ukey, value, sid) VALUES ( '" + SqlText(ntitle) + "', '" + SqlText(nkey) + "', '" + SqlText(nvalue) + "', '" + SqlText(ssid) + "')  ON DUPLICATE KEY UPDATE title = VALUES(title), value = VALUES(value), datetime=NOW()", "", "");
+            bool suc = await Services.Insert("INSERT INTO updates (title, ukey, value, sid) VALUES ( '" + SqlText(ntitle) + "', '" + SqlText(nkey) + "', '" + SqlText(tobesent) + "', '" + SqlText(ssid) + "')  ON DUPLICATE KEY UPDATE title = VALUES(title), value = VALUES(value), datetime=NOW()", "", "");
             if (suc == false)
             {
                 await DisplayAlert("إدخال درجات", "فشل الإرسال", "OK");
@@ -194,9 +193,9 @@ namespace Ixtefen
             {
                 tag = "tmdeg@";
             }
-            string nvalue = tag + pcid + "@" + psubjid + "@" + pterm.Replace("tmmdeg","");
+            string nkey = tag + pcid + "@" + psubjid + "@" + pterm.Replace("tmmdeg","");
             string ssid = Settings.GetJsonSubSetting("teacherlogin", "sid");
-            bool suc = await Services.Insert("delete from updates where ukey = '"+SqlText(nvalue) + "' and sid = '"+SqlText(ssid)+"'", "", "");
+            bool suc = await Services.Insert("delete from updates where ukey = '"+SqlText(nkey) + "' and sid = '"+SqlText(ssid)+"'", "", "");
             if (suc == false)
             {
                 await DisplayAlert("درجات", "فشل الحذف", "OK");
