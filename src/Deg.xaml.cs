@@ -91,7 +91,7 @@ namespace Ixtefen
                 {
                     DegBox db = new DegBox();
                     db.HeightRequest = 30;
-                    // Term lookups use "symp", but SubjToSumbol "EA" turns subject symbols into
+                    // Term lookups use "symp", but SubjToSymbol "EA" turns subject symbols into
                     // Arabic names. That is why the subject is matched by "namee".
                     db.D = DegFromTxt(pdeg, subject["namee"].ToString(), term["symp"].ToString());
                     db.Q = QFromTxt(pdeg, subject["namee"].ToString(), term["symp"].ToString());
@@ -110,24 +110,24 @@ namespace Ixtefen
                 }
             }
             // Nat Ranks via string;
-            string[] natsda = SubjToSumbol(pdeg, "EA").Split('$');
+            string[] entries = SubjToSymbol(pdeg, "EA").Split('$');
             // Only entries whose key contains "R@" become rank lines. The value shows on the left
             // and the readable term name on the right.
-            for (int i = 0; i < natsda.Length; i = i + 1)
+            for (int i = 0; i < entries.Length; i = i + 1)
             {
-                // Every "R@" entry must have a second '!' field, or natsdap[1] is out of range.
-                string[] natsdap = natsda[i].Split('!');
-                if (natsdap[0].ToString().Contains("R@"))
+                // Every "R@" entry must have a second '!' field, or fields[1] is out of range.
+                string[] fields = entries[i].Split('!');
+                if (fields[0].Contains("R@"))
                 {
                     StackLayout b = new StackLayout { Padding = 0, Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, Spacing = 0 };
-                    Label l1 = new Label { Text = natsdap[1], TextColor = Color.Black, FontSize = 16 };
+                    Label l1 = new Label { Text = fields[1], TextColor = Color.Black, FontSize = 16 };
                     l1.VerticalOptions = LayoutOptions.FillAndExpand;
                     l1.HorizontalTextAlignment = TextAlignment.Center;
                     l1.VerticalTextAlignment = TextAlignment.Center;
                     l1.HorizontalOptions = LayoutOptions.FillAndExpand;
                     l1.BackgroundColor = Color.White;
                     l1.Margin = new Thickness(0, 0, 0, 0);
-                    Label l2 = new Label {Text = SymbolToTerm(natsdap[0].Replace("R@", "")), TextColor = Color.Black, FontSize = 16,
+                    Label l2 = new Label {Text = SymbolToTerm(fields[0].Replace("R@", "")), TextColor = Color.Black, FontSize = 16,
                     HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center, 
                     WidthRequest = 130, MinimumWidthRequest = 130, VerticalOptions = LayoutOptions.FillAndExpand,
                     HorizontalOptions = LayoutOptions.End, BackgroundColor = Color.FromHex("#FFECB3"), Margin = new Thickness(3,0,0,0)};
@@ -137,31 +137,31 @@ namespace Ixtefen
             }
 
             // Partials
-            string bupud = Settings.GetSetting("pupdates");
-            if (bupud != null)
+            string updates = Settings.GetSetting("pupdates");
+            if (updates != null)
             {
-                foreach (var prup in JArray.Parse(bupud))
+                foreach (var update in JArray.Parse(updates))
                 {
                     // Only updates whose key contains "tmdeg" are monthly grade updates.
-                    if (prup["ukey"].ToString().Contains("tmdeg"))
+                    if (update["ukey"].ToString().Contains("tmdeg"))
                     {
                         StackLayout b = new StackLayout { Padding = 0, Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, Spacing = 0 };
                         // The value holds "@id|grade@" segments. For value "@7|85@9|70@" and login
                         // id 7, s1 points after "@7|" and e1 at the next '@', giving "85".
-                        string n1 = "@" + Settings.GetJsonSubSetting("pupillogin", "id") + "|"; int s1 = prup["value"].ToString().IndexOf(n1) + n1.Length; int e1 = prup["value"].ToString().IndexOf("@", s1);
-                        string ud = prup["value"].ToString().Substring(s1, (e1-s1));
+                        string n1 = "@" + Settings.GetJsonSubSetting("pupillogin", "id") + "|"; int s1 = update["value"].ToString().IndexOf(n1) + n1.Length; int e1 = update["value"].ToString().IndexOf("@", s1);
+                        string grade = update["value"].ToString().Substring(s1, (e1-s1));
                         // The title prefix is removed and '-' becomes '|', so a three-part title
                         // keeps parts 0 and 2, shown as "part0 | part2".
-                        string[] msg = prup["title"].ToString().Replace("درجات - ", "").Replace("-", "|").Split('|');
-                        string msgupdated = (msg[0].ToString().Trim() + " | " + msg[2].ToString().Trim());
-                        Label l1 = new Label { Text = ud, TextColor = Color.Black, FontSize = 16 };
+                        string[] titleParts = update["title"].ToString().Replace("درجات - ", "").Replace("-", "|").Split('|');
+                        string title = (titleParts[0].Trim() + " | " + titleParts[2].Trim());
+                        Label l1 = new Label { Text = grade, TextColor = Color.Black, FontSize = 16 };
                         l1.VerticalOptions = LayoutOptions.FillAndExpand;
                         l1.HorizontalTextAlignment = TextAlignment.Center;
                         l1.VerticalTextAlignment = TextAlignment.Center;
                         l1.WidthRequest = 80; l1.MinimumWidthRequest = 80;
                         l1.BackgroundColor = Color.White;
                         l1.Margin = new Thickness(0, 0, 0, 0);
-                        Label l2 = new Label {Text = msgupdated, TextColor = Color.Black, FontSize = 16,
+                        Label l2 = new Label {Text = title, TextColor = Color.Black, FontSize = 16,
                             HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center, 
                             VerticalOptions = LayoutOptions.FillAndExpand, HorizontalOptions = LayoutOptions.FillAndExpand, 
                             BackgroundColor = Color.FromHex("#FFECB3"), Margin = new Thickness(3,0,0,0)};
@@ -192,7 +192,7 @@ namespace Ixtefen
         /// </summary>
         private string DegFromTxt(string txt, string subj, string term)
         {
-            string[] terms = SubjToSumbol(txt, "EA").Split('$');
+            string[] terms = SubjToSymbol(txt, "EA").Split('$');
             foreach (var t in terms)
             {
                 string[] t2 = t.Split('!');
@@ -209,8 +209,6 @@ namespace Ixtefen
         public static string SymbolToTerm(string ptxt)
         {
             JArray terms = JArray.Parse(Settings.GetSetting("pterms"));
-            JArray subjjson = JArray.Parse(Settings.GetSetting("psubj"));
-            string pdeg = JArray.Parse(Settings.GetSetting("pupildata"))[0]["deg"].ToString();
             foreach (var m in terms)
             {
                 ptxt = ptxt.Replace(m["symp"].ToString(), m["namee"].ToString());
@@ -223,18 +221,18 @@ namespace Ixtefen
         /// Maps between the Arabic subject names and their symbols, matched by position in the two
         /// lists. Both lists must keep the same length and order.
         /// </summary>
-        public static string SubjToSumbol(string text, string direction)
+        public static string SubjToSymbol(string text, string direction)
         {
-            string rtxt = text; string subav = "التربية الإسلامية@اللغة العربية@اللغة الإنكليزية@الرياضيات@الحاسوب@الفيزياء@الكيمياء@الأحياء@التربية الفنية@التاريخ@الجغرافية@علم الإجتماع@الإقتصاد@علم الأرض@الفلسفة@الوطنية@العلوم@القراءة@التربية الفنية والنشيد@الإجتماعيات@التربية الرياضية";
-            string[] svl = subav.Split('@');
-            string ssymp = "is@ar@en @re@ha @fe@ke @ah@fa @ta@ju @eg@ek @ad@fs @wt@ul @qr@na @ig@ry";
-            string[] csll = ssymp.Split('@');
+            string rtxt = text; string names = "التربية الإسلامية@اللغة العربية@اللغة الإنكليزية@الرياضيات@الحاسوب@الفيزياء@الكيمياء@الأحياء@التربية الفنية@التاريخ@الجغرافية@علم الإجتماع@الإقتصاد@علم الأرض@الفلسفة@الوطنية@العلوم@القراءة@التربية الفنية والنشيد@الإجتماعيات@التربية الرياضية";
+            string[] nameList = names.Split('@');
+            string symbols = "is@ar@en @re@ha @fe@ke @ah@fa @ta@ju @eg@ek @ad@fs @wt@ul @qr@na @ig@ry";
+            string[] symbolList = symbols.Split('@');
             if (direction == "AE")
             {
                 // "AE" first replaces names with symbols. Any '@', '!' or '$' left in the content
                 // becomes '*'. Then the three placeholder characters become the real delimiters,
                 // so only placeholders act as separators.
-                for (int i = 0; i < svl.Length; i = i + 1) { rtxt = rtxt.Replace(svl[i], csll[i]); }
+                for (int i = 0; i < nameList.Length; i = i + 1) { rtxt = rtxt.Replace(nameList[i], symbolList[i]); }
                 rtxt = rtxt.Replace("@", "*").Replace("!", "*").Replace("$", "*");
                 rtxt = rtxt.Replace("Ḫ", "@").Replace("ḹ", "!").Replace("Ṹ", "$");
                 return rtxt;
@@ -244,7 +242,7 @@ namespace Ixtefen
                 // "EA" only swaps symbols back to names and leaves the delimiters untouched.
                 // Replacements run in list order, so an earlier symbol can match inside later
                 // text.
-                for (int i = 0; i < csll.Length; i = i + 1) { rtxt = rtxt.Replace(csll[i], svl[i]); }
+                for (int i = 0; i < symbolList.Length; i = i + 1) { rtxt = rtxt.Replace(symbolList[i], nameList[i]); }
                 return rtxt;
             }
             // Any other direction returns the text unchanged.
@@ -253,7 +251,7 @@ namespace Ixtefen
 
         private string QFromTxt(string txt, string subj, string term)
         {
-            string[] terms = SubjToSumbol(txt, "EA").Split('$');
+            string[] terms = SubjToSymbol(txt, "EA").Split('$');
             foreach (var t in terms)
             {
                 string[] t2 = t.Split('!');

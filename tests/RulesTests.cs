@@ -52,9 +52,9 @@ namespace Tests
         [Fact]
         public void SubjectSymbolsMapBothWays()
         {
-            Assert.Equal("d@re@T1!85!$d@ar@T1!*!", Deg.SubjToSumbol("dḪالرياضياتḪT1ḹ85ḹṸdḪاللغة العربيةḪT1ḹ!ḹ", "AE"));
-            Assert.Equal("d@الرياضيات@T1!85!$d@اللغة العربية@T1", Deg.SubjToSumbol("d@re@T1!85!$d@ar@T1", "EA"));
-            Assert.Equal("re@ar", Deg.SubjToSumbol("re@ar", "XX"));
+            Assert.Equal("d@re@T1!85!$d@ar@T1!*!", Deg.SubjToSymbol("dḪالرياضياتḪT1ḹ85ḹṸdḪاللغة العربيةḪT1ḹ!ḹ", "AE"));
+            Assert.Equal("d@الرياضيات@T1!85!$d@اللغة العربية@T1", Deg.SubjToSymbol("d@re@T1!85!$d@ar@T1", "EA"));
+            Assert.Equal("re@ar", Deg.SubjToSymbol("re@ar", "XX"));
         }
     }
 }
