@@ -17,17 +17,16 @@ namespace Ixtefen
         public pAbsence()
         {
             InitializeComponent();
-            var tt = Settings.GetJsonSubSetting("pupildata", "g");
-            if (tt.ToString() != "")
+            var storedDays = Settings.GetJsonSubSetting("pupildata", "g");
+            if (storedDays != "")
             {
                 // The stored setting is '@'-separated entries like "g|dd/MM/yyyy".
-                var hh = tt.Split('@');
-                glist.AddRange(hh);
+                glist.AddRange(storedDays.Split('@'));
             }
 
             
 
-            int m = 0, p = 0;
+            int absentCount = 0, leaveCount = 0;
 
             try
             {
@@ -73,11 +72,11 @@ namespace Ixtefen
                 // here, before any row is added.
                 foreach (var g in glist.OrderBy(xx => DateTime.ParseExact(xx.Split('|')[1], "dd/MM/yyyy", null)))
                 {
-                    var m2 = g.Split('|');
+                    var parts = g.Split('|');
 
                     var lblx = new Label();
 
-                    DateTime dt = DateTime.ParseExact(m2[1], "dd/MM/yyyy", null);
+                    DateTime dt = DateTime.ParseExact(parts[1], "dd/MM/yyyy", null);
                     dt = dt.Date;
                     var dayOfWeek = dt.DayOfWeek;
                     string cDayOfWeek = "";
@@ -109,19 +108,19 @@ namespace Ixtefen
                     {
                         cDayOfWeek = "الخميس";
                     }
-                    lblx.Text = cDayOfWeek + Environment.NewLine + m2[1];
+                    lblx.Text = cDayOfWeek + Environment.NewLine + parts[1];
 
 
                     // Entries of any other kind get a row but no colour and are not counted.
-                    if (m2[0] == "g")
+                    if (parts[0] == "g")
                     {
                         lblx.BackgroundColor = Color.FromHex("#FACACA");
-                        m++;
+                        absentCount++;
                     }
-                    else if (m2[0] == "m")
+                    else if (parts[0] == "m")
                     {
                         lblx.BackgroundColor = Color.FromHex("#FFECB3");
-                        p++;
+                        leaveCount++;
                     }
 
 
@@ -143,14 +142,14 @@ namespace Ixtefen
             {
                 // Each entry is wrapped in '!' so a malformed one shows up in the alert.
                 string list = "";
-                foreach (var ch in glist) { list += "!" + ch.ToString() + "!"; };
+                foreach (var ch in glist) { list += "!" + ch + "!"; };
                 DisplayAlert("Error", list, "OK");
 
             }
 
             // After an exception the totals count only the rows added before it.
-            TitleLabel.Text = "الغيابات" + "\t " + "\t" + m + "\t " + "\t" + "(باللون الأحمر)" + Environment.NewLine +
-                                    "الإجازات" + "\t " + "\t" + p + "\t " + "\t" + "(باللون الأصفر)";
+            TitleLabel.Text = "الغيابات" + "\t " + "\t" + absentCount + "\t " + "\t" + "(باللون الأحمر)" + Environment.NewLine +
+                                    "الإجازات" + "\t " + "\t" + leaveCount + "\t " + "\t" + "(باللون الأصفر)";
         }
 
         private void PAbsence_OnAppearing(object sender, EventArgs e)
