@@ -128,8 +128,7 @@ namespace Ixtefen
         }
         private async void Alerts_OnTapped(object sender, EventArgs e)
         {
-            var page = new Alerts() {Title = "التنبيهات العامة"};
-            LoadPage(page);
+            LoadPage(new Alerts() {Title = "التنبيهات العامة"});
         }
         private async void Logout_OnClicked(object sender, EventArgs e)
         {
@@ -276,29 +275,29 @@ namespace Ixtefen
                     // Rows are stored as settings whose name starts "tdeg@{class id}@{subject
                     // id}@"; the trailing % in LIKE matches any suffix, so only this class and
                     // subject's saved monthly sheets come back.
-                    var d1 = con.Query<SettingItem>("Select * From SettingItem where setName LIKE ?", "tdeg@" + ttcid[ttclasses.IndexOf(action1)] + "@" + ttsid[ttclasses.IndexOf(action1)] + "@%");
+                    var sheets = con.Query<SettingItem>("Select * From SettingItem where setName LIKE ?", "tdeg@" + ttcid[ttclasses.IndexOf(action1)] + "@" + ttsid[ttclasses.IndexOf(action1)] + "@%");
                     con.Close();
-                    if (d1.Count > 0)
+                    if (sheets.Count > 0)
                     {
-                        for (int i = 0; i < d1.Count; i++)
+                        for (int i = 0; i < sheets.Count; i++)
                         {
                             // Strips the prefix, leaving the sheet's own suffix; only suffixes
                             // holding "(" are listed, and the text between the first "(" and the
                             // next ")" is taken as that sheet's maximum mark.
-                            string u = d1[i].setName.Replace("tdeg@" + ttcid[ttclasses.IndexOf(action1)] + "@" + ttsid[ttclasses.IndexOf(action1)] + "@", "");
-                            if (u.Contains("("))
+                            string suffix = sheets[i].setName.Replace("tdeg@" + ttcid[ttclasses.IndexOf(action1)] + "@" + ttsid[ttclasses.IndexOf(action1)] + "@", "");
+                            if (suffix.Contains("("))
                             {
-                                titles.Add(u.Replace("tmmdeg", ""));
-                                sf.Add(u);
+                                titles.Add(suffix.Replace("tmmdeg", ""));
+                                sf.Add(suffix);
                                 const string toFirstBracket = "(";
                                 const string toSecondBracket = ")";
                                 // Example: suffix "tmmdegx(40)" gives start just after "(", end at
                                 // ")", and text "40". A suffix with "(" but no later ")" makes
                                 // IndexOf return -1 and Substring throw, which the catch below
                                 // reports.
-                                int start = u.IndexOf(toFirstBracket, StringComparison.Ordinal) + toFirstBracket.Length;
-                                int end = u.IndexOf(toSecondBracket, start, StringComparison.Ordinal);
-                                string text = u.Substring(start, end - start);
+                                int start = suffix.IndexOf(toFirstBracket, StringComparison.Ordinal) + toFirstBracket.Length;
+                                int end = suffix.IndexOf(toSecondBracket, start, StringComparison.Ordinal);
+                                string text = suffix.Substring(start, end - start);
                                 degs.Add(text);
                             }
                         }
@@ -327,7 +326,7 @@ namespace Ixtefen
                     return;
                 }
                 LoadPage(new DegSheet(ttcid[ttclasses.IndexOf(action1)], ttsid[ttclasses.IndexOf(action1)], 
-                    sf[titles.IndexOf(action)],Convert.ToInt32(degs[titles.IndexOf(action)])) { Title = action1.Replace("|"," - ").Replace(" "," ")+" | " + action.Replace("|", " - ").Replace(" "," ") });
+                    sf[titles.IndexOf(action)],Convert.ToInt32(degs[titles.IndexOf(action)])) { Title = action1.Replace("|"," - ")+" | " + action.Replace("|", " - ") });
             }
             else
             {
