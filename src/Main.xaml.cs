@@ -152,8 +152,8 @@ namespace Ixtefen
                 var ttclasses = new List<string>();
                 var ttcid = new List<string>();
                 var ttsid = new List<string>();
-                var jOb = JArray.Parse(tsubj);
-                foreach (var x in jOb)
+                var json = JArray.Parse(tsubj);
+                foreach (var x in json)
                 {
                     if (x["teacher"].ToString() == tname)
                     {
@@ -195,8 +195,8 @@ namespace Ixtefen
                 var ttclasses = new List<string>();
                 var ttcid = new List<string>();
                 var ttsid = new List<string>();
-                var jOb = JArray.Parse(tsubj);
-                foreach (var x in jOb)
+                var json = JArray.Parse(tsubj);
+                foreach (var x in json)
                 {
                     if (x["teacher"].ToString() == tname)
                     {
@@ -231,8 +231,8 @@ namespace Ixtefen
                 var ttclasses = new List<string>();
                 var ttcid = new List<string>();
                 var ttsid = new List<string>();
-                var jOb = JArray.Parse(tsubj);
-                foreach (var x in jOb)
+                var json = JArray.Parse(tsubj);
+                foreach (var x in json)
                 {
                     if (x["teacher"].ToString() == tname)
                     {
@@ -266,32 +266,32 @@ namespace Ixtefen
                     // Matches stored settings named "tdeg@<cid>@<sid>@..."; the trailing % keeps
                     // the LIKE to keys for this class and subject only. The cid and sid go in as a
                     // bound parameter, so quotes in them can't alter the query.
-                    var x = db.Query<SettingItem>("Select * From SettingItem where setName LIKE ?",
+                    var sheets = db.Query<SettingItem>("Select * From SettingItem where setName LIKE ?",
                         "tdeg@" + ttcid[ttclasses.IndexOf(action)] + "@" + ttsid[ttclasses.IndexOf(action)] + "@%");
                     // The connection is closed right after the query. If Query throws, Close is
                     // skipped and the catch takes over.
                     db.Close();
-                    if (x.Count > 0)
+                    if (sheets.Count > 0)
                     {
-                        foreach (var s in x)
+                        foreach (var s in sheets)
                         {
-                            var tvdeg =
+                            var suffix =
                                 s.setName.Replace("tdeg@" + ttcid[ttclasses.IndexOf(action)] + "@" +
                                                   ttsid[ttclasses.IndexOf(action)] + "@", "");
                             // Only keys with a parenthesised part are offered. The number inside
                             // the brackets becomes the term's maximum mark, e.g. "tmmdeg(40)"
                             // yields "40" in bdeg and the label "(40)".
-                            if (tvdeg.Contains("("))
+                            if (suffix.Contains("("))
                             {
-                                bclasses.Add(tvdeg.Replace("tmmdeg", ""));
-                                bcid.Add(tvdeg);
-                                var mmsrt1 = tvdeg.IndexOf("(") + "(".Length;
-                                var mmend1 = tvdeg.IndexOf(")", mmsrt1);
+                                bclasses.Add(suffix.Replace("tmmdeg", ""));
+                                bcid.Add(suffix);
+                                var start = suffix.IndexOf("(") + "(".Length;
+                                var end = suffix.IndexOf(")", start);
                                 // If "(" is present but ")" is absent after it, IndexOf returns -1
                                 // and Substring throws. The catch below then reports it, and the
                                 // terms list is still built.
-                                var mmdeg = tvdeg.Substring(mmsrt1, mmend1 - mmsrt1);
-                                bdeg.Add(mmdeg);
+                                var text = suffix.Substring(start, end - start);
+                                bdeg.Add(text);
                             }
                         }
                     }
