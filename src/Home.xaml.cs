@@ -64,8 +64,8 @@ namespace Ixtefen
             var fcode = Settings.GetJsonSubSetting("fpage", "fpage");
 
             _url =
-                   (Environment.GetEnvironmentVariable("GRAPH_SERVER") ?? $"https://graph.facebook.com/v2.10/") + fcode +
-                   $"/feed?fields=full_picture%2Cmessage&limit=10&access_token=YOUR_APP_ID|YOUR_APP_SECRET";
+                   (Environment.GetEnvironmentVariable("GRAPH_SERVER") ?? "https://graph.facebook.com/v2.10/") + fcode +
+                   "/feed?fields=full_picture%2Cmessage&limit=10&access_token=YOUR_APP_ID|YOUR_APP_SECRET";
 
 
 
@@ -176,14 +176,7 @@ namespace Ixtefen
                     LoadingLayout.IsVisible = false;
                     return;
                 }
-                var srv = feed;
-
-                if (string.IsNullOrEmpty(srv))
-                {
-                    return;
-                }
-
-                var json = JToken.Parse(srv);
+                var json = JToken.Parse(feed);
 
                 var array = json["data"] as JArray;
 
