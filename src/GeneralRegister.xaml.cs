@@ -96,11 +96,11 @@ namespace Ixtefen {
             }
             // Sorts by key with the current culture's string ordering; entries with the same key
             // keep their stored order.
-            this.QLlist = this.QLlist.OrderBy(x => $"{x.Key}").ToList();
+            this.QLlist = this.QLlist.OrderBy(x => x.Key).ToList();
             this.QListView.ItemsSource = this.QLlist;
             // The caption has its '@' characters removed. For 120 entries the label ends "  |
             // العدد: 120".
-            this.NummLabel.Text = $"{AllQText[1].ToString().Replace("@", "")}" + "  |  العدد: " + $"{this.QLlist.Count}";
+            this.NummLabel.Text = AllQText[1].Replace("@", "") + "  |  العدد: " + this.QLlist.Count;
         }
 
 
