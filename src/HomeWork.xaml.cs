@@ -40,16 +40,15 @@ namespace Ixtefen
 
         public void GetHwData()
         {
-            var alertJson = "";
-            alertJson = Settings.GetSetting(hwSetting);
+            var hwJson = Settings.GetSetting(hwSetting);
             try
             {
-                var alerts = JArray.Parse(alertJson.ToString());
-                var alertsOrdered = alerts.OrderByDescending(x => x["datetime"]);
-                foreach (var item in alertsOrdered)
+                var hw = JArray.Parse(hwJson);
+                var hwOrdered = hw.OrderByDescending(x => x["datetime"]);
+                foreach (var item in hwOrdered)
                 {
 
-                    var mydata = Settings.GetJsonSubSettingWhere(subjSetting,
+                    var subject = Settings.GetJsonSubSettingWhere(subjSetting,
                       "namee",
                       "id2",
                       item["subjid"].ToString());
@@ -57,7 +56,7 @@ namespace Ixtefen
                     var msg = new ChatBubble
                     {
                         mes = item["value"].ToString(),
-                        mdate = DateTime.Parse(item["datetime"].ToString()).ToString("dd/MM/yyyy HH:mm") + " | " + mydata,
+                        mdate = DateTime.Parse(item["datetime"].ToString()).ToString("dd/MM/yyyy HH:mm") + " | " + subject,
                         type = "A"
                     };
                     AlertsListListView.Children.Add(msg);
