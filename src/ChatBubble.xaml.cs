@@ -112,10 +112,10 @@ namespace Ixtefen
             }
         }
 
-        public void AddImageFromFile(String soucre)
+        public void AddImageFromFile(String source)
         {
 
-            BubbleImageList.AddImageFromFile(soucre);
+            BubbleImageList.AddImageFromFile(source);
 
 
         }
