@@ -18,8 +18,8 @@ namespace Ixtefen
 
         public async void LoadChatListItems() {
             Dictionary<string, string> tables = new Dictionary<string, string>();
-            string suid = Settings.GetJsonSubSetting("school", "ssid");
-            tables.Add("chat", "Select * From chat Where sid = '" + (suid ?? "").Replace("'", "''") + "'");
+            string ssid = Settings.GetJsonSubSetting("school", "ssid");
+            tables.Add("chat", "Select * From chat Where sid = '" + (ssid ?? "").Replace("'", "''") + "'");
             await Services.GetAndSave(tables);
             LoadingLayout.IsVisible = false; MainL.IsVisible = true;
             string chatT = Settings.GetSetting("chat");
